@@ -1,4 +1,3 @@
-using PrileBex.Next.Shared.Hardware;
 
 namespace PrileBex.Next.Shared.Models;
 

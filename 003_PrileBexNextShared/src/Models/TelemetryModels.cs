@@ -18,7 +18,8 @@ public sealed record MeasurementValue(
     string? TextValue = null,
     string? DecodedValue = null,
     string RawValue = "",
-    string Quality = "good");
+    string Quality = "good",
+    string? Description = null);
 
 public sealed record TelemetryQualityIssue(
     string Severity,
