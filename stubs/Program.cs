@@ -12,6 +12,9 @@ public static class Program
         switch (args.FirstOrDefault())
         {
             // One case per stand-in.
+            case "tunnel-server":
+                await TunnelServerStandIn.RunFromArgsAsync(options, stop.Token);
+                return 0;
             default:
                 Console.Error.WriteLine("Stand-in sconosciuto. Vedere README.md, sezione \"Stand-ins\".");
                 return 2;
