@@ -68,9 +68,9 @@ public sealed class SystemHealthController : ControllerBase
     public ActionResult<ServiceProbeStatus> GetProbe()
     {
         var now = DateTimeOffset.UtcNow;
-        // Recovery checkpoints are skipped here to keep the probe cheap; only storage readiness
-        // decides the result.
-        var storage = _storageHealthInspector.Inspect(includeRecoveryCheckpoints: false);
+        // The inspector's cached result keeps the probe cheap; only storage readiness decides the
+        // result.
+        var storage = _storageHealthInspector.Inspect();
         var status = new ServiceProbeStatus(
             "config-api",
             storage.Ready ? "ready" : "degraded",
@@ -88,7 +88,7 @@ public sealed class SystemHealthController : ControllerBase
     public ActionResult<ConfigurationSoftwareProbeStatus> GetSoftwareProbe()
     {
         var now = DateTimeOffset.UtcNow;
-        var storage = _storageHealthInspector.Inspect(includeRecoveryCheckpoints: false);
+        var storage = _storageHealthInspector.Inspect();
         var drivers = _driverCatalogRepository.GetDrivers().ToArray();
         // A stored validation result is preferred; drivers without one are validated on the fly,
         // so every driver yields exactly one report.
@@ -102,19 +102,19 @@ public sealed class SystemHealthController : ControllerBase
             .Where(version => !string.IsNullOrWhiteSpace(version))
             .Aggregate("", (current, candidate) => DriverCatalogVersionComparer.Compare(candidate, current) > 0 ? candidate! : current);
         var status = new ConfigurationSoftwareProbeStatus(
-            ready: storage.Ready,
-            softwareVersion: typeof(SystemHealthController).Assembly.GetName().Version?.ToString() ?? "unknown",
-            checkedAtUtc: now,
-            agentCatalogVersion: string.IsNullOrWhiteSpace(catalogVersion) ? "non disponibile" : catalogVersion!,
-            driverCount: drivers.Length,
-            validatedDriverCount: driverReports.Count(report => report.Status == "passed"),
-            driverWarningCount: driverReports.Count(report => report.Status == "warning"),
-            blockedDriverCount: driverReports.Count(report => report.Status == "blocked"),
-            installedDriverCount: deployments.DeviceCount,
+            Ready: storage.Ready,
+            ServiceVersion: typeof(SystemHealthController).Assembly.GetName().Version?.ToString() ?? "unknown",
+            CheckedAtUtc: now,
+            DriverCatalogVersion: string.IsNullOrWhiteSpace(catalogVersion) ? "non disponibile" : catalogVersion!,
+            DriverDefinitionCount: drivers.Length,
+            PassedDriverCount: driverReports.Count(report => report.Status == "passed"),
+            WarningDriverCount: driverReports.Count(report => report.Status == "warning"),
+            BlockedDriverCount: driverReports.Count(report => report.Status == "blocked"),
+            DeployedDeviceCount: deployments.DeviceCount,
             deployments.Current,
-            driverUpdateCount: deployments.UpdateAvailable,
-            untrackedDriverCount: deployments.Untracked,
-            driverDeploymentAttentionCount: deployments.Attention);
+            UpdateAvailableCount: deployments.UpdateAvailable,
+            UntrackedDeploymentCount: deployments.Untracked,
+            DeploymentAttentionCount: deployments.Attention);
         // Unlike the detailed overview, this probe never filters by plant: counts cover every
         // driver and deployment.
         return storage.Ready ? Ok(status) : StatusCode(StatusCodes.Status503ServiceUnavailable, status);
@@ -128,7 +128,7 @@ public sealed class SystemHealthController : ControllerBase
     public ActionResult<ServiceHealthStatus> GetHealth()
     {
         var now = DateTimeOffset.UtcNow;
-        var storage = _storageHealthInspector.Inspect(includeRecoveryCheckpoints: false);
+        var storage = _storageHealthInspector.Inspect();
         var automaticBackup = _automaticBackup.GetStatus(now);
         var operatorIdentity = HttpContext.GetOperatorIdentity();
         // Only agents the operator may access feed the commissioning and revision counts below.

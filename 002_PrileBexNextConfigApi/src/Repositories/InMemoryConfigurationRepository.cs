@@ -24,7 +24,7 @@ public sealed class InMemoryConfigurationRepository : IConfigurationRepository
             UpdatedAtUtc: DateTimeOffset.UtcNow,
             Polling: new PollingSettings(60, 250, 3000),
             Devices: Array.Empty<DeviceConfiguration>(),
-            Attributes: new Dictionary<string, string>()
+            Metadata: new Dictionary<string, string>()
             {
                 ["configurationMode"] = "guided-setup",
                 ["commissioningState"] = "not-configured",
@@ -45,8 +45,8 @@ public sealed class InMemoryConfigurationRepository : IConfigurationRepository
             ActiveVersion: defaultDraft.Version,
             DraftVersion: defaultDraft.Version,
             HasPendingChanges: false,
-            UpdatedAtUtc: defaultDraft.UpdatedAtUtc,
-            UpdatedBy: "system");
+            ActivatedAtUtc: defaultDraft.UpdatedAtUtc,
+            ActivatedBy: "system");
     }
 /// <summary>
 /// Returns the latest draft/effective configuration for an Agent.

@@ -799,146 +799,120 @@ public sealed class JsonConfigurationRepository : IConfigurationRepository
     [
         new CalculatedMeasurementDefinition(
             Code: "pv_active_power",
-            DisplayName: "Potenza fotovoltaica totale",
+            Description: "Potenza fotovoltaica totale",
             Unit: "W",
-            Scope: "plant",
-            AggregationFunction: "linear",
-            FormulaTerms:
+            OutputDeviceId: "plant",
+            Operation: "linear",
+            Terms:
             [
                 new MeasurementFormulaTerm(
                     ["grid_power", "ac_power"],
                     null,
                     ["inverter"],
-                    AggregationFunction: "sum")
+                    Aggregation: "sum", Required: false)
             ],
-            IncludeWhenMissing: true,
-            EvaluateWhenPartial: true,
-            MissingTermValue: 0m,
-            QualityCode: "warning"),
+            AlarmSeverity: "warning"),
 
         new CalculatedMeasurementDefinition(
             Code: "grid_import_power",
-            DisplayName: "Potenza prelevata dalla rete",
+            Description: "Potenza prelevata dalla rete",
             Unit: "W",
-            Scope: "plant",
-            AggregationFunction: "linear",
-            FormulaTerms:
+            OutputDeviceId: "plant",
+            Operation: "linear",
+            Terms:
             [
-                new MeasurementFormulaTerm(["active_power_import", "grid_import"], AggregationFunction: "sum", PreferredSourceId: "grid-meter")
+                new MeasurementFormulaTerm(["active_power_import", "grid_import"], Aggregation: "sum", DeviceRole: "grid-meter", Required: false)
             ],
-            IncludeWhenMissing: true,
-            EvaluateWhenPartial: true,
-            MissingTermValue: 0m,
-            QualityCode: "warning"),
+            AlarmSeverity: "warning"),
 
         new CalculatedMeasurementDefinition(
             Code: "grid_export_power",
-            DisplayName: "Potenza immessa in rete",
+            Description: "Potenza immessa in rete",
             Unit: "W",
-            Scope: "plant",
-            AggregationFunction: "linear",
-            FormulaTerms:
+            OutputDeviceId: "plant",
+            Operation: "linear",
+            Terms:
             [
-                new MeasurementFormulaTerm(["active_power_export", "grid_export"], AggregationFunction: "sum", PreferredSourceId: "grid-meter")
+                new MeasurementFormulaTerm(["active_power_export", "grid_export"], Aggregation: "sum", DeviceRole: "grid-meter", Required: false)
             ],
-            IncludeWhenMissing: true,
-            EvaluateWhenPartial: true,
-            MissingTermValue: 0m,
-            QualityCode: "warning"),
+            AlarmSeverity: "warning"),
 
         new CalculatedMeasurementDefinition(
             Code: "internal_consumption_power",
-            DisplayName: "Consumo interno calcolato: produzione + prelievo - immissione",
+            Description: "Consumo interno calcolato: produzione + prelievo - immissione",
             Unit: "W",
-            Scope: "plant",
-            AggregationFunction: "linear",
-            FormulaTerms:
+            OutputDeviceId: "plant",
+            Operation: "linear",
+            Terms:
             [
-                new MeasurementFormulaTerm(["grid_power", "ac_power"], null, ["inverter"], AggregationFunction: "sum"),
-                new MeasurementFormulaTerm(["active_power_import", "grid_import"], AggregationFunction: "sum", PreferredSourceId: "grid-meter"),
-                new MeasurementFormulaTerm(["active_power_export", "grid_export"], AggregationFunction: "sum", PreferredSourceId: "grid-meter", Coefficient: -1m)
+                new MeasurementFormulaTerm(["grid_power", "ac_power"], null, ["inverter"], Aggregation: "sum", Required: false),
+                new MeasurementFormulaTerm(["active_power_import", "grid_import"], Aggregation: "sum", DeviceRole: "grid-meter", Required: false),
+                new MeasurementFormulaTerm(["active_power_export", "grid_export"], Aggregation: "sum", DeviceRole: "grid-meter", Factor: -1m, Required: false)
             ],
-            IncludeWhenMissing: true,
-            EvaluateWhenPartial: true,
-            MissingTermValue: 0m,
-            QualityCode: "warning"),
+            AlarmSeverity: "warning"),
 
         new CalculatedMeasurementDefinition(
             Code: "pv_energy_total",
-            DisplayName: "Energia fotovoltaica totale",
+            Description: "Energia fotovoltaica totale",
             Unit: "Wh",
-            Scope: "plant",
-            AggregationFunction: "linear",
-            FormulaTerms:
+            OutputDeviceId: "plant",
+            Operation: "linear",
+            Terms:
             [
                 new MeasurementFormulaTerm(
                     ["total_energy", "energy_total", "lifetime_active_energy"],
                     null,
                     ["inverter"],
-                    AggregationFunction: "sum")
+                    Aggregation: "sum", Required: false)
             ],
-            IncludeWhenMissing: true,
-            EvaluateWhenPartial: true,
-            MissingTermValue: 0m,
-            QualityCode: "warning"),
+            AlarmSeverity: "warning"),
 
         new CalculatedMeasurementDefinition(
             Code: "internal_consumption_energy",
-            DisplayName: "Consumo interno cumulato: produzione + prelievo - immissione",
+            Description: "Consumo interno cumulato: produzione + prelievo - immissione",
             Unit: "Wh",
-            Scope: "plant",
-            AggregationFunction: "linear",
-            FormulaTerms:
+            OutputDeviceId: "plant",
+            Operation: "linear",
+            Terms:
             [
-                new MeasurementFormulaTerm(["total_energy", "energy_total", "lifetime_active_energy"], null, ["inverter"], AggregationFunction: "sum"),
-                new MeasurementFormulaTerm(["active_energy_import", "energy_import"], AggregationFunction: "sum", PreferredSourceId: "grid-meter"),
-                new MeasurementFormulaTerm(["active_energy_export", "energy_export"], AggregationFunction: "sum", PreferredSourceId: "grid-meter", Coefficient: -1m)
+                new MeasurementFormulaTerm(["total_energy", "energy_total", "lifetime_active_energy"], null, ["inverter"], Aggregation: "sum"),
+                new MeasurementFormulaTerm(["active_energy_import", "energy_import"], Aggregation: "sum", DeviceRole: "grid-meter"),
+                new MeasurementFormulaTerm(["active_energy_export", "energy_export"], Aggregation: "sum", DeviceRole: "grid-meter", Factor: -1m)
             ],
-            IncludeWhenMissing: false,
-            EvaluateWhenPartial: true,
-            MissingTermValue: 0m,
-            QualityCode: "warning"),
+            AlarmSeverity: "warning"),
 
         new CalculatedMeasurementDefinition(
             Code: "string_current_total",
-            DisplayName: "Somma delle correnti di stringa disponibili",
+            Description: "Somma delle correnti di stringa disponibili",
             Unit: "A",
-            Scope: "plant",
-            AggregationFunction: "sum",
-            FormulaTerms:
+            OutputDeviceId: "plant",
+            Operation: "sum",
+            Terms:
             [
                 new MeasurementFormulaTerm(
                     ["string_*_current", "string_current_*"],
                     null,
                     ["inverter", "string-combiner"],
-                    AggregationFunction: "sum",
-                    RequireSingleMatch: false)
+                    Aggregation: "sum", Required: false)
             ],
-            IncludeWhenMissing: true,
-            EvaluateWhenPartial: true,
-            MissingTermValue: null,
-            QualityCode: "warning"),
+            AlarmSeverity: "warning"),
 
         new CalculatedMeasurementDefinition(
             Code: "string_current_spread_percent",
-            DisplayName: "Scostamento relativo tra la stringa con corrente massima e minima",
+            Description: "Scostamento relativo tra la stringa con corrente massima e minima",
             Unit: "%",
-            Scope: "plant",
-            AggregationFunction: "relative-spread-percent",
-            FormulaTerms:
+            OutputDeviceId: "plant",
+            Operation: "relative-spread-percent",
+            Terms:
             [
                 new MeasurementFormulaTerm(
                     ["string_*_current", "string_current_*"],
                     null,
                     ["inverter", "string-combiner"],
-                    AggregationFunction: "sum",
-                    RequireSingleMatch: false)
+                    Aggregation: "sum", Required: false)
             ],
-            IncludeWhenMissing: true,
-            EvaluateWhenPartial: true,
-            null,
-            0m,
-            20m,
-            "warning")
+            MinimumValue: 0m,
+            MaximumValue: 20m,
+            AlarmSeverity: "warning")
     ];
 }

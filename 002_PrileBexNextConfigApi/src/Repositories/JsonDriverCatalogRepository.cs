@@ -1031,7 +1031,7 @@ public sealed class JsonDriverCatalogRepository : IMutableDriverCatalogRepositor
         string parameters,
         string unit)
     {
-        return new DeviceCommandDefinition(code, description, command, parameters, unit);
+        return new DeviceCommandDefinition(code, description, command, parameters, unit, true);
     }
 
     /// <summary>
