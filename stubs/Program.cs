@@ -12,6 +12,9 @@ public static class Program
         switch (args.FirstOrDefault())
         {
             // One case per stand-in.
+            case "modbus-device": return await ModbusTcpDeviceStandIn.RunAsync(options, stop.Token);
+            case "sma-meter": return await SmaEnergyMeterStandIn.RunAsync(options, stop.Token);
+            case "aurora-inverter": return await AuroraInverterStandIn.RunAsync(options, stop.Token);
             default:
                 Console.Error.WriteLine("Stand-in sconosciuto. Vedere README.md, sezione \"Stand-ins\".");
                 return 2;
