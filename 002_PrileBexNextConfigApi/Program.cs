@@ -46,10 +46,22 @@ services.AddSingleton(provider => new AutomaticBackupCoordinator(provider.GetReq
 services.AddHostedService<AutomaticBackupWorker>();
 services.AddSingleton(provider => new AgentConfigurationAuthenticator(provider.GetRequiredService<IOptions<AgentAuthenticationOptions>>().Value));
 services.AddSingleton<OperatorPlantAccess>();
+services.AddSingleton<ModbusTcpReader>();
+services.AddSingleton<SmaEnergyMeterReader>();
+services.AddSingleton<AuroraSerialReader>();
+services.AddSingleton<DeviceTestExcelExporter>();
 
 var app = builder.Build();
 // The stores load (and migrate) their files at start rather than at the first request.
 app.Services.GetRequiredService<IConfigurationRepository>();
+// Operator sign-in is another service; its stand-in (stubs/OperatorSignInStandIn.cs) is loaded only
+// when the setting OperatorSignInStandIn:Assembly names the stand-ins' assembly.
+if (configuration["OperatorSignInStandIn:Assembly"] is { Length: > 0 } signInStandIn)
+{
+    app.Use(System.Reflection.Assembly.LoadFrom(Path.GetFullPath(signInStandIn))
+        .GetType("PrileBex.Next.Stubs.OperatorSignInStandIn", throwOnError: true)!.GetMethod("InvokeAsync")!
+        .CreateDelegate<Func<HttpContext, RequestDelegate, Task>>());
+}
 app.Use(app.Services.GetRequiredService<AgentConfigurationAuthenticator>().GuardAsync);
 app.MapControllers();
 app.Run();

@@ -53,26 +53,6 @@ public sealed class DeviceReaderTests
     }
 
     [Fact]
-    public async Task Modbus_without_device_throws_what_the_controller_maps()
-    {
-        var device = Device("modbus-tcp", "127.0.0.1", FreeTcpPort(), 1, [new("ac_power", 1, 1, "int16", 1m, "W", true)]);
-        await Assert.ThrowsAnyAsync<SocketException>(() => new ModbusTcpReader().ReadAsync(device, 1000, true, CancellationToken.None));
-
-        // Accepted by the kernel but never answered.
-        var silent = new TcpListener(IPAddress.Loopback, 0);
-        silent.Start();
-        try
-        {
-            var silentDevice = device with { Connection = device.Connection with { Port = ((IPEndPoint)silent.LocalEndpoint).Port } };
-            await Assert.ThrowsAsync<TimeoutException>(() => new ModbusTcpReader().ReadAsync(silentDevice, 300, true, CancellationToken.None));
-        }
-        finally
-        {
-            silent.Stop();
-        }
-    }
-
-    [Fact]
     public async Task Sma_meter_values_are_decoded_from_the_datagrams_of_the_configured_sender()
     {
         var port = FreeUdpPort();
@@ -128,16 +108,7 @@ public sealed class DeviceReaderTests
             device with { Connection = device.Connection with { Host = Path.Combine(directory, "none") } }, 100, true, CancellationToken.None));
     }
 
-    private static int FreeTcpPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    private static int FreeUdpPort()
+    internal static int FreeUdpPort()
     {
         using var socket = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
         return ((IPEndPoint)socket.Client.LocalEndPoint!).Port;

@@ -205,7 +205,7 @@ public sealed class DeviceTestController : ControllerBase
         // validation, so every other caller gets 403 regardless of the payload.
         if (identity is null || !string.Equals(identity.Role, "developer", StringComparison.OrdinalIgnoreCase))
         {
-            return Forbid();
+            return StatusCode(StatusCodes.Status403Forbidden, "Lettura del singolo registro riservata al ruolo developer.");
         }
         if (device is null || device.Connection is null || device.Registers is null || device.Commands is null
             || device.Parameters is null || string.IsNullOrWhiteSpace(registerCode))
