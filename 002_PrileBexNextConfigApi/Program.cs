@@ -36,7 +36,8 @@ services.AddSingleton(provider => new RegisterReadAuditStore(DataFile(provider, 
 services.AddSingleton(provider => new AgentRemoteCommandService(provider.GetRequiredService<IConfigurationRepository>(),
     DataFile(provider, "agent-remote-commands.json")));
 services.AddSingleton(provider => new DriverCatalogPackageService(provider.GetRequiredService<IMutableDriverCatalogRepository>(),
-    provider.GetRequiredService<IConfigurationRepository>(), DataFile(provider, "driver-catalog-backups")));
+    provider.GetRequiredService<IConfigurationRepository>(), DataFile(provider, "driver-catalog-backups"),
+    new DriverCatalogPackageSigner(DataFile(provider, "driver-catalog-signing-key.json"))));
 services.AddSingleton<DriverDeploymentService>();
 services.AddSingleton<CommissioningService>();
 services.AddSingleton(provider => new PersistentStorageHealthInspector(DataFile(provider, "")));

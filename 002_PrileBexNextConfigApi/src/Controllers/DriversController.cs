@@ -257,7 +257,7 @@ public sealed class DriversController(
                     ? driver.Model.Split("· firmware", StringSplitOptions.TrimEntries)[0]
                     : request.DeviceModel,
                 FirmwareVersion: request.FirmwareVersion,
-                CatalogVersion: driver.Catalog?.CatalogVersion,
+                DriverCatalogVersion: driver.Catalog?.CatalogVersion,
                 DriverDefinitionVersion: driver.Catalog?.DefinitionVersion);
             return Ok(device);
         }

@@ -18,6 +18,8 @@ public static class MeasurementUnitConverter
         ["mV"] = ("voltage", 0.001m), ["V"] = ("voltage", 1m), ["kV"] = ("voltage", 1_000m),
         ["mA"] = ("current", 0.001m), ["A"] = ("current", 1m), ["kA"] = ("current", 1_000m),
         ["Hz"] = ("frequency", 1m), ["kHz"] = ("frequency", 1_000m),
+        // Driver registers write degrees Celsius as "C", the standard values as "°C".
+        ["°C"] = ("temperature", 1m), ["C"] = ("temperature", 1m),
     };
 
     public static bool AreCompatible(string? fromUnit, string? toUnit) => TryGetFactors(fromUnit, toUnit, out _, out _);
