@@ -15,6 +15,7 @@ public static class Program
             case "modbus-device": return await ModbusTcpDeviceStandIn.RunAsync(options, stop.Token);
             case "sma-meter": return await SmaEnergyMeterStandIn.RunAsync(options, stop.Token);
             case "aurora-inverter": return await AuroraInverterStandIn.RunAsync(options, stop.Token);
+            case "ingestion": return await IngestionStandIn.RunAsync(options, stop.Token);
             default:
                 Console.Error.WriteLine("Stand-in sconosciuto. Vedere README.md, sezione \"Stand-ins\".");
                 return 2;

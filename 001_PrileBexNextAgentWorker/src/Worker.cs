@@ -250,7 +250,7 @@ public sealed class Worker : BackgroundService
                     throw new NotSupportedException($"Comando remoto '{command.CommandType}' non supportato dall'Agent.");
             }
 
-            await _remoteCommandClient.CompleteAsync(command.CommandId, success: true, result, error: null,
+            await _remoteCommandClient.CompleteAsync(command.CommandId, succeeded: true, result, error: null,
                 cancellationToken, discoveryResult);
             _logger.LogInformation("Comando remoto {CommandId} completato correttamente.", command.CommandId);
 
@@ -269,7 +269,7 @@ public sealed class Worker : BackgroundService
             // reach the main loop.
             try
             {
-                await _remoteCommandClient.CompleteAsync(command.CommandId, success: false, null, exception.Message,
+                await _remoteCommandClient.CompleteAsync(command.CommandId, succeeded: false, null, exception.Message,
                     cancellationToken, null);
             }
             catch (Exception reportException) when (reportException is not OperationCanceledException)
