@@ -47,8 +47,8 @@ public sealed class IngestionStandIn : IDisposable
     /// </summary>
     public static async Task<int> RunAsync(string[] options, CancellationToken cancellationToken)
     {
-        var port = int.Parse(Option(options, "--port") ?? "5090");
-        var folder = Option(options, "--data") ?? Path.Combine(Path.GetTempPath(), "prilebex-ingestion");
+        var port = StandInOptions.GetInt(options, "--port", 5090);
+        var folder = StandInOptions.Get(options, "--data") ?? Path.Combine(Path.GetTempPath(), "prilebex-ingestion");
         using var standIn = new IngestionStandIn(port, folder);
         Console.WriteLine($"Ingestion stand-in su http://127.0.0.1:{port}/, batch ricevuti in {standIn.ReceivedPath}");
         await Task.Delay(Timeout.Infinite, cancellationToken).ContinueWith(_ => { });
@@ -56,12 +56,6 @@ public sealed class IngestionStandIn : IDisposable
     }
 
     public void Dispose() => _listener.Close();
-
-    private static string? Option(string[] options, string name)
-    {
-        var index = Array.IndexOf(options, name);
-        return index >= 0 && index + 1 < options.Length ? options[index + 1] : null;
-    }
 
     private async Task ServeAsync()
     {
