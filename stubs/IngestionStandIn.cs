@@ -107,7 +107,7 @@ public sealed class IngestionStandIn : IDisposable
 
             Console.WriteLine($"Batch {batch.BatchId} da {batch.AgentId}: {measurements} misure{(duplicate ? " (duplicato)" : "")}.");
             var result = new IngestionResult(!duplicate, measurements, DateTimeOffset.UtcNow,
-                duplicate ? "Batch già ricevuto." : "Batch accettato.", duplicate);
+                duplicate ? "Batch già ricevuto" : "Batch accettato", duplicate);
             response.ContentType = "application/json";
             await JsonSerializer.SerializeAsync(response.OutputStream, result, JsonOptions);
         }
