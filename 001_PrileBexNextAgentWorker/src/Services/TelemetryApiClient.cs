@@ -16,7 +16,7 @@ namespace PrileBex.Next.Agent.Worker.Services;
 /// </summary>
 public sealed class TelemetryApiClient
 {
-    public const string BatchesPath = "api/telemetry/batches";
+    private const string BatchesPath = "api/telemetry/batches";
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _httpClient;
     private readonly LocalAgentCredentialStore? _credentialStore;
