@@ -12,9 +12,12 @@ public static class Program
         switch (args.FirstOrDefault())
         {
             // One case per stand-in.
-            case "tunnel-server":
-                await TunnelServerStandIn.RunFromArgsAsync(options, stop.Token);
-                return 0;
+            case "modbus-device": return await ModbusTcpDeviceStandIn.RunAsync(options, stop.Token);
+            case "sma-meter": return await SmaEnergyMeterStandIn.RunAsync(options, stop.Token);
+            case "aurora-inverter": return await AuroraInverterStandIn.RunAsync(options, stop.Token);
+            case "ingestion": return await IngestionStandIn.RunAsync(options, stop.Token);
+            case "tunnel-server": return await TunnelServerStandIn.RunAsync(options, stop.Token);
+
             default:
                 Console.Error.WriteLine("Stand-in sconosciuto. Vedere README.md, sezione \"Stand-ins\".");
                 return 2;

@@ -28,15 +28,16 @@ public sealed class TunnelServerStandIn
         _lastPoll.TryGetValue(agentId, out var seen) && DateTimeOffset.UtcNow - seen < PollHold + TimeSpan.FromSeconds(10);
 
     /// <summary>
-    /// Serves until the token is cancelled. Usage: tunnel-server PORT AGENT_ID=KEY [AGENT_ID=KEY ...]
+    /// Usage: tunnel-server --port 5095 AGENT_ID=KEY [AGENT_ID=KEY ...]; serves until cancelled.
     /// </summary>
-    public static Task RunFromArgsAsync(string[] args, CancellationToken cancellationToken)
+    public static async Task<int> RunAsync(string[] options, CancellationToken cancellationToken)
     {
-        var keys = args.Skip(1).Select(item => item.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1], StringComparer.Ordinal);
-        return new TunnelServerStandIn(keys).RunAsync(int.Parse(args[0], CultureInfo.InvariantCulture), cancellationToken);
+        var keys = StandInOptions.Entries(options).ToDictionary(entry => entry.Key, entry => entry.Value, StringComparer.Ordinal);
+        await new TunnelServerStandIn(keys).ServeAsync(StandInOptions.GetInt(options, "--port", 5095), cancellationToken);
+        return 0;
     }
 
-    public async Task RunAsync(int port, CancellationToken cancellationToken)
+    public async Task ServeAsync(int port, CancellationToken cancellationToken)
     {
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
