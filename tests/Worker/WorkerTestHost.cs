@@ -12,12 +12,12 @@ namespace PrileBex.Next.Tests.Worker;
 /// </summary>
 internal sealed class WorkerTestHost : IAsyncDisposable
 {
-    public WorkerTestHost(string dataDirectory, int configApiPort, int ingestionPort, string agentId = "agent-test")
+    public WorkerTestHost(string dataDirectory, int configApiPort, int ingestionPort, string agentId = "agent-test", string agentKey = "test-agent-key")
     {
         Host = PrileBex.Next.Agent.Worker.Program.CreateBuilder([
             $"--PersistentStorage:DataDirectory={dataDirectory}",
             $"--AgentRuntime:AgentId={agentId}",
-            $"--AgentRuntime:AgentApiKey=test-agent-key",
+            $"--AgentRuntime:AgentApiKey={agentKey}",
             $"--AgentRuntime:ConfigApiBaseUrl=http://127.0.0.1:{configApiPort}/",
             $"--AgentRuntime:IngestionApiBaseUrl=http://127.0.0.1:{ingestionPort}/",
             "--AgentRuntime:LoopDelaySeconds=1"]).Build();

@@ -49,7 +49,7 @@ public sealed class AgentRemoteCommandClient
         return await response.Content.ReadFromJsonAsync<AgentRemoteCommand>(JsonOptions, cancellationToken);
     }
 
-    public async Task<AgentRemoteCommand> CompleteAsync(string commandId, bool succeeded, IReadOnlyDictionary<string, string> result, string? error, CancellationToken cancellationToken, SerialDiscoveryResponse? discoveryResult = null)
+    public async Task<AgentRemoteCommand> CompleteAsync(string commandId, bool succeeded, IReadOnlyDictionary<string, string>? result, string? error, CancellationToken cancellationToken, SerialDiscoveryResponse? discoveryResult = null)
     {
         var request = new AgentRemoteCommandCompleteRequest(succeeded, AgentVersion, result, error, discoveryResult);
         using var response = await SendSignedAsync($"api/agent-commands/agents/{Uri.EscapeDataString(_options.AgentId)}/commands/{Uri.EscapeDataString(commandId)}/complete", request, cancellationToken);
