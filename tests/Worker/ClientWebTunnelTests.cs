@@ -19,7 +19,7 @@ public sealed class ClientWebTunnelTests
         var server = new TunnelServerStandIn(keys);
         using var firstRun = new CancellationTokenSource();
         var serving = server.ServeAsync(tunnelPort, firstRun.Token);
-        await using var worker = new WorkerTestHost(Path.Combine(data, "agent"), configApiPort, FreePort(), "agent-test",
+        await using var worker = new WorkerTestHost(Path.Combine(data, "agent"), configApiPort, FreePort(), "agent-test", "test-agent-key",
             "--AgentRuntime:ClientWebTunnelEnabled=true",
             $"--AgentRuntime:ClientWebTunnelServerBaseUrl=http://127.0.0.1:{tunnelPort}/",
             $"--AgentRuntime:ClientWebTunnelLocalBaseUrl=http://127.0.0.1:{configApiPort}/");

@@ -14,13 +14,13 @@ namespace PrileBex.Next.Tests.Worker;
 /// </summary>
 internal sealed class WorkerTestHost : IAsyncDisposable
 {
-    public WorkerTestHost(string dataDirectory, int configApiPort, int ingestionPort, string agentId = "agent-test", params string[] settings)
+    public WorkerTestHost(string dataDirectory, int configApiPort, int ingestionPort, string agentId = "agent-test", string agentKey = "test-agent-key", params string[] settings)
     {
         Host = PrileBex.Next.Agent.Worker.Program.CreateBuilder([
             .. settings,
             $"--PersistentStorage:DataDirectory={dataDirectory}",
             $"--AgentRuntime:AgentId={agentId}",
-            $"--AgentRuntime:AgentApiKey=test-agent-key",
+            $"--AgentRuntime:AgentApiKey={agentKey}",
             $"--AgentRuntime:ConfigApiBaseUrl=http://127.0.0.1:{configApiPort}/",
             $"--AgentRuntime:IngestionApiBaseUrl=http://127.0.0.1:{ingestionPort}/",
             "--AgentRuntime:LoopDelaySeconds=1"]).Build();
