@@ -80,29 +80,16 @@ public sealed class AgentCommandsController : ControllerBase
             return OperatorScopeResults.PlantScopeForbidden(this);
         }
 
-        try
+        return MapServiceErrors(() =>
         {
             var command = _remoteCommands.Create(request with { RequestedBy = HttpContext.GetOperatorUsername(request.RequestedBy) });
             return CreatedAtAction(nameof(GetCommand), new { commandId = command.CommandId }, command);
-        }
-        catch (KeyNotFoundException exception)
-        {
-            return NotFound(exception.Message);
-        }
-        catch (AgentRemoteCommandConflictException exception)
-        {
-            return Conflict(exception.Message);
-        }
-        catch (ArgumentException exception)
-        {
-            return BadRequest(exception.Message);
-        }
+        });
     }
 
     [HttpPost("{commandId}/cancel")]
-    public ActionResult<AgentRemoteCommand> CancelCommand(string commandId, [FromBody] AgentRemoteCommandCancelRequest request)
-    {
-        try
+    public ActionResult<AgentRemoteCommand> CancelCommand(string commandId, [FromBody] AgentRemoteCommandCancelRequest request) =>
+        MapServiceErrors(() =>
         {
             // The command is loaded first because only it names the agent whose scope applies.
             if (!_plantAccess.CanAccessAgent(HttpContext, _remoteCommands.GetCommand(commandId).AgentId))
@@ -111,20 +98,7 @@ public sealed class AgentCommandsController : ControllerBase
             }
 
             return Ok(_remoteCommands.Cancel(commandId, HttpContext.GetOperatorUsername(request.Actor), request.Reason));
-        }
-        catch (KeyNotFoundException exception)
-        {
-            return NotFound(exception.Message);
-        }
-        catch (AgentRemoteCommandConflictException exception)
-        {
-            return Conflict(exception.Message);
-        }
-        catch (ArgumentException exception)
-        {
-            return BadRequest(exception.Message);
-        }
-    }
+        });
 
     /// <summary>
     /// The oldest eligible command for the agent, or 204 when none is waiting.
@@ -157,9 +131,18 @@ public sealed class AgentCommandsController : ControllerBase
             return refused;
         }
 
+        return MapServiceErrors(() => Ok(_remoteCommands.Complete(agentId, commandId, request!)));
+    }
+
+    /// <summary>
+    /// The service's errors as status codes: unknown command or agent 404, conflict 409, invalid
+    /// request 400.
+    /// </summary>
+    private ActionResult<AgentRemoteCommand> MapServiceErrors(Func<ActionResult<AgentRemoteCommand>> action)
+    {
         try
         {
-            return Ok(_remoteCommands.Complete(agentId, commandId, request!));
+            return action();
         }
         catch (KeyNotFoundException exception)
         {
