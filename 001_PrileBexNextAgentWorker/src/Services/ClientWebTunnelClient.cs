@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -146,9 +145,6 @@ public sealed class ClientWebTunnelClient
     private Task<HttpResponseMessage> SendSignedAsync(HttpMethod method, string relativePath, byte[]? body, CancellationToken cancellationToken)
     {
         var uri = new Uri(_serverBaseUrl, $"api/client-web-tunnel/agents/{Uri.EscapeDataString(_agentId)}/{relativePath}");
-        var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var nonce = Guid.NewGuid().ToString("N");
-        var signature = AgentRequestSignature.Create(_credential!, _agentId, timestamp, nonce, method.Method, uri.PathAndQuery, body);
         var request = new HttpRequestMessage(method, uri);
         if (body is not null)
         {
@@ -156,10 +152,7 @@ public sealed class ClientWebTunnelClient
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
         }
 
-        request.Headers.TryAddWithoutValidation("X-PrileBex-Agent-Id", _agentId);
-        request.Headers.TryAddWithoutValidation("X-PrileBex-Timestamp", timestamp.ToString(CultureInfo.InvariantCulture));
-        request.Headers.TryAddWithoutValidation("X-PrileBex-Nonce", nonce);
-        request.Headers.TryAddWithoutValidation("X-PrileBex-Signature", signature);
+        AgentRequestSignature.AddHeaders(request, _credential!, _agentId, body);
         return SendAndDisposeAsync(request, cancellationToken);
     }
 

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -33,16 +32,10 @@ public sealed class TelemetryApiClient
     {
         var endpoint = new Uri(new Uri(_options.IngestionApiBaseUrl, UriKind.Absolute), BatchesPath);
         var body = JsonSerializer.SerializeToUtf8Bytes(batch, JsonOptions);
-        var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var nonce = Guid.NewGuid().ToString("N");
         var credential = _credentialStore?.Resolve(_options.AgentId, _options.EffectiveAgentApiKey) ?? _options.EffectiveAgentApiKey;
-        var signature = AgentRequestSignature.Create(credential, _options.AgentId, timestamp, nonce, HttpMethod.Post.Method, endpoint.PathAndQuery, body);
         using var request = new HttpRequestMessage(HttpMethod.Post, endpoint) { Content = new ByteArrayContent(body) };
         request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-        request.Headers.TryAddWithoutValidation("X-PrileBex-Agent-Id", _options.AgentId);
-        request.Headers.TryAddWithoutValidation("X-PrileBex-Timestamp", timestamp.ToString(CultureInfo.InvariantCulture));
-        request.Headers.TryAddWithoutValidation("X-PrileBex-Nonce", nonce);
-        request.Headers.TryAddWithoutValidation("X-PrileBex-Signature", signature);
+        AgentRequestSignature.AddHeaders(request, credential, _options.AgentId, body);
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         if (!response.IsSuccessStatusCode)
         {

@@ -25,6 +25,21 @@ public static class AgentRequestSignature
     }
 
     /// <summary>
+    /// Adds the agent headers to a request with an absolute URI, signed with a fresh timestamp and
+    /// nonce; body must be the exact bytes that are sent.
+    /// </summary>
+    public static void AddHeaders(HttpRequestMessage request, string credential, string agentId, byte[]? body = null)
+    {
+        var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var nonce = Guid.NewGuid().ToString("N");
+        request.Headers.TryAddWithoutValidation("X-PrileBex-Agent-Id", agentId);
+        request.Headers.TryAddWithoutValidation("X-PrileBex-Timestamp", timestamp.ToString(CultureInfo.InvariantCulture));
+        request.Headers.TryAddWithoutValidation("X-PrileBex-Nonce", nonce);
+        request.Headers.TryAddWithoutValidation("X-PrileBex-Signature",
+            Create(credential, agentId, timestamp, nonce, request.Method.Method, request.RequestUri!.PathAndQuery, body));
+    }
+
+    /// <summary>
     /// Compares in constant time; a missing or malformed signature is simply not valid.
     /// </summary>
     public static bool Verify(string signature, string credential, string agentId, long unixSeconds, string nonce, string method, string pathAndQuery, byte[]? body = null)
