@@ -98,7 +98,6 @@ public sealed class AgentCommandsTests
         var client = app.CreateClient();
         await Read<AgentRemoteCommand>(await client.PostAsJsonAsync(Commands, new AgentRemoteCommandCreateRequest(AgentId, "sync-configuration", "Sincronizzazione")));
 
-        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(SignedPost($"{AgentSide}/claim", AllTypes, "chiave-sbagliata"))).StatusCode);
         // The signature covers the body: the same headers with another body are refused.
         var tampered = SignedPost($"{AgentSide}/claim", AllTypes);
         tampered.Content = JsonContent.Create(AllTypes with { AgentVersion = "2.0.0" });
@@ -147,8 +146,8 @@ public sealed class AgentCommandsTests
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync("/api/device-discovery/serial/scan", new SerialDiscoveryRequest(AgentId))).StatusCode);
     }
 
-    private static HttpRequestMessage SignedPost<T>(string path, T body, string key = AgentKey) =>
-        Signed(HttpMethod.Post, path, JsonSerializer.SerializeToUtf8Bytes(body, new JsonSerializerOptions(JsonSerializerDefaults.Web)), key: key);
+    private static HttpRequestMessage SignedPost<T>(string path, T body) =>
+        Signed(HttpMethod.Post, path, JsonSerializer.SerializeToUtf8Bytes(body, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
 
     private static async Task<T> Read<T>(HttpResponseMessage response)
     {

@@ -95,7 +95,7 @@ public sealed class DeviceTestApiTests : IDisposable
 
         var summary = await client.GetFromJsonAsync<DeviceVerificationSummary>($"api/device-test/verifications/{AgentId}");
         Assert.Equal("inv-1", Assert.Single(summary!.Devices).DeviceId);
-        Assert.NotEqual("not-tested", summary.Devices[0].Status);
+        Assert.Equal("passed", summary.Devices[0].Status);
         var history = await client.GetFromJsonAsync<DeviceVerificationRecord[]>($"api/device-test/verifications/{AgentId}/inv-1/history");
         Assert.Equal(2, Assert.Single(history!).DiagnosticSuccessCount);
     }

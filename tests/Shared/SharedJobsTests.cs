@@ -50,14 +50,11 @@ public sealed class SharedJobsTests : IDisposable
     [Fact]
     public void AuroraFramesAreBuiltValidatedAndDecoded()
     {
-        var request = AuroraProtocol.BuildRequest(2, 59, [3, 0]);
-        Assert.Equal(new byte[] { 2, 59, 3, 0, 0, 0, 0, 0 }, request[..8]);
-        Assert.Equal(AuroraProtocol.CalculateCrc(request.AsSpan(0, 8)), (request[8], request[9]));
+        // CRC-16/X-25 of bytes 0-7, low byte first.
+        Assert.Equal(new byte[] { 0x02, 0x3B, 0x01, 0, 0, 0, 0, 0, 0xFF, 0x2C }, AuroraProtocol.BuildRequest(2, 59, [1]));
 
-        var response = new byte[8];
-        response[1] = 6;
-        BitConverter.GetBytes(1234.5f).Reverse().ToArray().CopyTo(response, 2);
-        (response[6], response[7]) = AuroraProtocol.CalculateCrc(response.AsSpan(0, 6));
+        // Global state 6, 1234.5f big-endian, CRC.
+        byte[] response = [0x00, 0x06, 0x44, 0x9A, 0x50, 0x00, 0xB8, 0x81];
         Assert.True(AuroraProtocol.TryValidateResponse(response, out var payload));
         Assert.Equal(1234.5f, AuroraProtocol.DecodeFloat(payload.AsSpan(2, 4)));
 
@@ -131,7 +128,8 @@ public sealed class SharedJobsTests : IDisposable
             "http://127.0.0.1:5000/", "http://127.0.0.1:5080/", "http://127.0.0.1:5090/", DateTimeOffset.UtcNow);
         store.Save(registration);
         Assert.Equal(registration, new SoftwareLicenseStore(store.StatePath).Get());
-        Assert.ThrowsAny<Exception>(() => store.Save(registration with { ConfigApiBaseUrl = "not a url" }));
+        Assert.Equal("Archivio licenza non valido o non supportato.",
+            Assert.Throws<InvalidDataException>(() => store.Save(registration with { ConfigApiBaseUrl = "not a url" })).Message);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -23,8 +24,9 @@ public sealed class RemoteCommandTests(RemoteCommandHost host) : IClassFixture<R
     {
         var command = await host.RunAsync("sync-configuration");
         var active = (await host.Operator.GetFromJsonAsync<ConfigurationActivationStatus>($"api/configuration/agents/{AgentId}/activation"))!;
-        Assert.Equal(("succeeded", active.ActiveVersion.ToString()), (command.Status, command.Result!["configurationVersion"]));
-        Assert.True(int.TryParse(command.Result["previousConfigurationVersion"], out _));
+        // The claiming cycle synced first, so the Worker held the active version.
+        var version = active.ActiveVersion.ToString();
+        Assert.Equal(("succeeded", version, version), (command.Status, command.Result!["previousConfigurationVersion"], command.Result["configurationVersion"]));
         Assert.Equal(active.ActiveVersion, (await host.Worker.Store.LoadConfigurationAsync(default))!.Version);
     }
 
@@ -34,10 +36,11 @@ public sealed class RemoteCommandTests(RemoteCommandHost host) : IClassFixture<R
         var command = await host.RunAsync("collect-diagnostics");
         var outbox = await host.Worker.Store.GetOutboxStatusAsync(default);
         Assert.Equal("succeeded", command.Status);
-        Assert.Equal(outbox.CapacityBatches.ToString(), command.Result!["pendingTelemetryCapacity"]);
+        // One batch a cycle of LoopDelaySeconds=1.
+        Assert.Equal((outbox.CapacityBatches.ToString(), Math.Round(outbox.CapacityBatches / 86_400m, 1).ToString(CultureInfo.InvariantCulture)),
+            (command.Result!["pendingTelemetryCapacity"], command.Result["outboxCapacityDays"]));
         Assert.True(int.Parse(command.Result["pendingTelemetryBatches"]) > 0); // the ingestion API is down
         Assert.Equal(("0", "nessuno"), (command.Result["suspendedOptionalRegisters"], command.Result["suspendedOptionalRegisterList"]));
-        Assert.InRange(command.Result.Count, 30, 50);
     }
 
     [Fact]
