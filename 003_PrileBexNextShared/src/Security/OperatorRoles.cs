@@ -7,7 +7,6 @@ namespace PrileBex.Next.Shared.Security;
 public static class OperatorRoles
 {
     public const string Administrator = "admin";
-    public const string Developer = "developer";
 
     public static bool HasGlobalPlantAccess(string role) =>
         string.Equals(role?.Trim(), Administrator, StringComparison.OrdinalIgnoreCase);
