@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Net.Http.Headers;
 using System.Text.Json;
@@ -65,16 +66,23 @@ public sealed class AgentRemoteCommandClient
         var absoluteUri = new Uri(new Uri(_options.ConfigApiBaseUrl, UriKind.Absolute), relativePath);
         // Serialized once up front so the signed bytes and the sent bytes are identical.
         var body = JsonSerializer.SerializeToUtf8Bytes(payload, JsonOptions);
+        var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        // A fresh nonce per request, with the Unix-seconds timestamp, lets the server reject
+        // replays of a captured request.
+        var nonce = Guid.NewGuid().ToString("N");
+        // The signature covers agent id, timestamp, nonce, method, path with query and the exact
+        // body bytes, so the body must be sent as these same bytes; re-serializing it would break
+        // verification.
+        var signature = AgentRequestSignature.Create(ResolveCredential(), _options.AgentId, timestamp, nonce, HttpMethod.Post.Method, absoluteUri.PathAndQuery, body);
         using var request = new HttpRequestMessage(HttpMethod.Post, absoluteUri)
         {
             Content = new ByteArrayContent(body)
         };
         request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-        // A fresh timestamp and nonce per request let the server reject replays of a captured
-        // request. The signature covers agent id, timestamp, nonce, method, path with query and
-        // the exact body bytes, so the body must be sent as these same bytes; re-serializing it
-        // would break verification.
-        AgentRequestSignature.AddHeaders(request, ResolveCredential(), _options.AgentId, body);
+        request.Headers.TryAddWithoutValidation("X-PrileBex-Agent-Id", _options.AgentId);
+        request.Headers.TryAddWithoutValidation("X-PrileBex-Timestamp", timestamp.ToString(CultureInfo.InvariantCulture));
+        request.Headers.TryAddWithoutValidation("X-PrileBex-Nonce", nonce);
+        request.Headers.TryAddWithoutValidation("X-PrileBex-Signature", signature);
         return await _httpClient.SendAsync(request, cancellationToken);
     }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using PrileBex.Next.Agent.Worker.Options;
@@ -33,10 +34,16 @@ public sealed class ConfigurationApiClient
         // built here must match exactly what the service verifies; reordering or re-encoding the
         // query breaks the signature.
         var endpoint = new Uri(new Uri(_options.ConfigApiBaseUrl, UriKind.Absolute), $"api/configuration/agents/{Uri.EscapeDataString(agentId)}?currentVersion={currentVersion}&active=true");
-        using var request = new HttpRequestMessage(HttpMethod.Get, endpoint);
+        var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var nonce = Guid.NewGuid().ToString("N");
         // Timestamp and nonce are signed together with method and path, so each request carries a
         // fresh pair; reusing a nonce or stale timestamp lets the service refuse it.
-        AgentRequestSignature.AddHeaders(request, ResolveCredential(), agentId);
+        var signature = AgentRequestSignature.Create(ResolveCredential(), agentId, timestamp, nonce, HttpMethod.Get.Method, endpoint.PathAndQuery);
+        using var request = new HttpRequestMessage(HttpMethod.Get, endpoint);
+        request.Headers.TryAddWithoutValidation("X-PrileBex-Agent-Id", agentId);
+        request.Headers.TryAddWithoutValidation("X-PrileBex-Timestamp", timestamp.ToString(CultureInfo.InvariantCulture));
+        request.Headers.TryAddWithoutValidation("X-PrileBex-Nonce", nonce);
+        request.Headers.TryAddWithoutValidation("X-PrileBex-Signature", signature);
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         // 304 means the current version is already up to date, so null means "keep what you have",
         // not a failure.
