@@ -1,7 +1,6 @@
 using System.Text.Json;
 using PrileBex.Next.ConfigApi.Repositories;
 using PrileBex.Next.Shared.Models;
-using PrileBex.Next.Shared.Services;
 
 namespace PrileBex.Next.ConfigApi.Services;
 
@@ -384,7 +383,30 @@ public sealed class AgentRemoteCommandService
     }
 
     private void Persist()
-        => DurableFileStore.WriteJsonAtomically(_dataPath, _commands.Values.OrderBy(item => item.CreatedAtUtc).ToArray(), JsonOptions);
+    {
+        var directory = Path.GetDirectoryName(_dataPath) ?? AppContext.BaseDirectory;
+        Directory.CreateDirectory(directory);
+        // The temporary file is written in the same directory so that the final Move is a rename
+        // on the same volume. CreateNew with a GUID name never reuses an existing file.
+        var temporaryPath = Path.Combine(directory, $".{Path.GetFileName(_dataPath)}.{Guid.NewGuid():N}.tmp");
+        try
+        {
+            using (var stream = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
+            {
+                JsonSerializer.Serialize(stream, _commands.Values.OrderBy(item => item.CreatedAtUtc).ToArray(), JsonOptions);
+                stream.Flush(flushToDisk: true);
+            }
+            // Replacing in one move means a crash leaves either the old file or the new one, never
+            // a half-written file.
+            File.Move(temporaryPath, _dataPath, overwrite: true);
+        }
+        finally
+        {
+            // Only does anything when serialization or the move failed; after a successful move
+            // the temporary path no longer exists.
+            if (File.Exists(temporaryPath)) File.Delete(temporaryPath);
+        }
+    }
 
     private static Dictionary<string, AgentRemoteCommand> Prune(Dictionary<string, AgentRemoteCommand> source)
     {

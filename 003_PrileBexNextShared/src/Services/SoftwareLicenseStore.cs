@@ -59,7 +59,37 @@ public sealed class SoftwareLicenseStore
 
         using (_sync.EnterScope())
         {
-            DurableFileStore.WriteJsonAtomically(_statePath, registration, JsonOptions);
+            Directory.CreateDirectory(Path.GetDirectoryName(_statePath)!);
+            // A unique temp name beside the target keeps the final move on the same volume, and
+            // CreateNew fails instead of reusing a leftover file.
+            string tempPath = $"{_statePath}.{Guid.NewGuid():N}.tmp";
+            try
+            {
+                using (var stream = new FileStream(
+                    tempPath,
+                    FileMode.CreateNew,
+                    FileAccess.Write,
+                    FileShare.None,
+                    bufferSize: 4096,
+                    FileOptions.WriteThrough))
+                {
+                    JsonSerializer.Serialize(stream, registration, JsonOptions);
+                    stream.Flush(flushToDisk: true);
+                }
+
+                // The target is replaced only after the temp file is fully flushed to disk, so a
+                // reader sees either the old or the new complete file.
+                File.Move(tempPath, _statePath, overwrite: true);
+            }
+            finally
+            {
+                // Only reached with the temp file still present when serialization or the move
+                // failed; after a successful move it no longer exists.
+                if (File.Exists(tempPath))
+                {
+                    File.Delete(tempPath);
+                }
+            }
         }
     }
 
