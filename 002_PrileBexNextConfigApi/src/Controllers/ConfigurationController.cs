@@ -112,7 +112,16 @@ public sealed class ConfigurationController : ControllerBase
 
         // Activation always rechecks the stored draft, not anything the client sends, so a draft
         // that failed commissioning can't be pushed live by sending a different body.
-        var configuration = _repository.GetConfiguration(agentId);
+        AgentConfigurationResponse configuration;
+        try
+        {
+            configuration = _repository.GetConfiguration(agentId);
+        }
+        catch (KeyNotFoundException)
+        {
+            return NotFound();
+        }
+
         var commissioning = _commissioningService.Analyze(configuration);
         if (!commissioning.ActivationReady)
         {
@@ -300,6 +309,12 @@ public sealed class ConfigurationController : ControllerBase
             // A historical revision goes through the same validation as a new save, because
             // catalog or commissioning rules may have changed since it was stored.
             var historical = _repository.GetRevision(agentId, version);
+            // The restored revision may name another plant, which is checked like a save.
+            if (!_plantAccess.CanAccessPlant(HttpContext, historical.Configuration.PlantId))
+            {
+                return OperatorScopeResults.PlantScopeForbidden(this);
+            }
+
             var errors = ValidateConfiguration(historical.Configuration);
             if (errors.Count > 0)
             {

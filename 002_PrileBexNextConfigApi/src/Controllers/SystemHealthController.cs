@@ -197,7 +197,7 @@ public sealed class SystemHealthController : ControllerBase
             ["runningRemoteCommandCount"] = remoteCommands.Running.ToString(),
             ["failedRemoteCommandCount"] = remoteCommands.Failed.ToString(),
             ["expiredRemoteCommandCount"] = remoteCommands.Expired.ToString(),
-            ["standardMeasurementCatalogVersion"] = "2026.08.01.2",
+            ["standardMeasurementCatalogVersion"] = StandardMeasurementRegistry.CatalogVersion,
             ["standardMeasurementCount"] = StandardMeasurementRegistry.Definitions.Count.ToString(),
             ["agentConfigurationAuthentication"] = _agentAuthenticator.Enabled ? "enabled" : "disabled",
             ["authorizedAgents"] = _agentAuthenticator.RegisteredAgentCount.ToString(),

@@ -118,11 +118,14 @@ public AgentConfigurationResponse SaveConfiguration(string agentId, AgentConfigu
     // result is 1.
     var versioned = configuration with
     {
+        AgentId = existing?.AgentId ?? agentId,
         Version = Math.Max((existing?.Version ?? 0) + 1, 1),
         UpdatedAtUtc = DateTimeOffset.UtcNow
     };
     _configurations[agentId] = versioned;
     AddRevision(versioned, "save", actor, reason);
+    // A new agent starts active on its first version; later saves stay drafts until activated.
+    if (existing is null) _activations[agentId] = GetActivationStatus(agentId);
     return versioned;
 }
 

@@ -209,11 +209,20 @@ public sealed class JsonConfigurationRepository : IConfigurationRepository
 
             var updated = NormalizeConfiguration(configuration) with
             {
+                AgentId = previous?.AgentId ?? agentId,
                 Version = Math.Max((previous?.Version ?? 0) + 1, 1),
                 UpdatedAtUtc = DateTimeOffset.UtcNow
             };
 
             CommitConfiguration(agentId, previous, updated, "save", actor, reason);
+            // A new agent starts active on its first version, as every agent without an
+            // activation does at load; later saves stay drafts until ActivateConfiguration.
+            if (previous is null)
+            {
+                _activations[agentId] = GetActivationStatus(agentId);
+                SaveJsonAtomically(_activationPath, _activations);
+            }
+
             return updated;
         }
     }

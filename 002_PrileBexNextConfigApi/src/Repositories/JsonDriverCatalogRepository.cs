@@ -97,10 +97,14 @@ public sealed class JsonDriverCatalogRepository : IMutableDriverCatalogRepositor
         var normalized = drivers.Select(AttachValidation).ToArray();
         if (normalized.Any(item => item.Validation?.Status == "blocked"))
             throw new InvalidDataException("Il catalogo contiene definizioni driver bloccate.");
-        // The file is written before the reference is swapped. If the write throws, memory keeps
-        // the previous catalogue and never holds one that is not on disk.
-        Persist(normalized);
-        lock (_lock) _drivers = normalized;
+        // The file is written before the reference is swapped, both under the lock, so overlapping
+        // installs leave the same catalogue on disk and in memory. If the write throws, memory
+        // keeps the previous catalogue and never holds one that is not on disk.
+        lock (_lock)
+        {
+            Persist(normalized);
+            _drivers = normalized;
+        }
     }
 
     /// <summary>

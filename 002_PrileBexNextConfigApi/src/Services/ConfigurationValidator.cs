@@ -29,9 +29,9 @@ public static class ConfigurationValidator
         var errors = new List<string>();
         ValidatePlantTimeZone(configuration.Metadata, errors);
         var devices = configuration.Devices ?? [];
-        // OfType drops null entries. The count comparison below reports them once instead of
-        // failing on them later.
-        var typedDevices = devices.OfType<DeviceConfiguration>().ToArray();
+        // OfType drops null entries, and devices without an ID are dropped too. The count
+        // comparison below reports them once instead of failing on them later.
+        var typedDevices = devices.OfType<DeviceConfiguration>().Where(device => device.DeviceId is not null).ToArray();
 
         if (typedDevices.Length != devices.Count) errors.Add("La configurazione contiene uno o piu dispositivi non validi.");
         AddDuplicates(typedDevices.Select(device => device.DeviceId), "Device ID duplicato", errors);
@@ -45,17 +45,18 @@ public static class ConfigurationValidator
         // measurements on a different device.
         var deviceCodes = devicesById.ToDictionary(
             pair => pair.Key,
-            pair => (pair.Value.Registers ?? []).Select(register => register.Code)
-                .Concat((pair.Value.Commands ?? []).Select(command => command.Code))
+            pair => (pair.Value.Registers ?? []).OfType<RegisterDefinition>().Select(register => register.Code)
+                .Concat((pair.Value.Commands ?? []).OfType<DeviceCommandDefinition>().Select(command => command.Code))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase),
             StringComparer.OrdinalIgnoreCase);
 
         foreach (var device in typedDevices)
         {
             var registerInput = device.Registers ?? [];
-            var registers = registerInput.OfType<RegisterDefinition>().ToArray();
+            // Registers and commands without a code are counted as invalid elements below.
+            var registers = registerInput.OfType<RegisterDefinition>().Where(register => register.Code is not null).ToArray();
             var commandInput = device.Commands ?? [];
-            var commands = commandInput.OfType<DeviceCommandDefinition>().ToArray();
+            var commands = commandInput.OfType<DeviceCommandDefinition>().Where(command => command.Code is not null).ToArray();
             var mappingInput = device.StandardMeasurements ?? [];
             var mappings = mappingInput.OfType<StandardMeasurementMapping>().ToArray();
             var stringInput = device.Strings ?? [];
@@ -150,7 +151,8 @@ public static class ConfigurationValidator
                 var standardMeasurement = StandardMeasurementRegistry.Find(mapping.StandardCode);
                 // The unit check runs only when the registry knows the code and the device defines
                 // the measurement. An unavailable measurement is already reported above.
-                if (mapping.Enabled && standardMeasurement is not null && unitsByMeasurement.TryGetValue(mapping.MeasurementCode, out var sourceUnit)
+                if (mapping.Enabled && standardMeasurement is not null && !string.IsNullOrWhiteSpace(mapping.MeasurementCode)
+                    && unitsByMeasurement.TryGetValue(mapping.MeasurementCode, out var sourceUnit)
                     && !MeasurementUnitConverter.AreCompatible(sourceUnit, standardMeasurement.PreferredUnit))
                     errors.Add($"Il valore standard '{mapping.StandardCode}' del dispositivo '{device.DeviceId}' usa l'unita '{sourceUnit}' non convertibile in '{standardMeasurement.PreferredUnit}'.");
             }
@@ -267,7 +269,7 @@ public static class ConfigurationValidator
             if (terms.Length == 0) errors.Add($"La formula '{calculation.Code}' non contiene sorgenti.");
             // Availability needs a positive expected source count. Null, 0 and negative values are
             // rejected.
-            if (string.Equals(calculation.Operation, "availability-percent", StringComparison.OrdinalIgnoreCase)
+            if (string.Equals(calculation.Operation?.Trim(), "availability-percent", StringComparison.OrdinalIgnoreCase)
                 && calculation.ExpectedSourceCount is not > 0)
                 errors.Add($"La formula '{calculation.Code}' deve indicare un numero atteso di sorgenti maggiore di zero.");
             if (calculation.MinimumValue.HasValue && calculation.MaximumValue.HasValue && calculation.MinimumValue.Value > calculation.MaximumValue.Value)

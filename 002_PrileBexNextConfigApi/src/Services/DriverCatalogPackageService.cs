@@ -373,9 +373,10 @@ public sealed class DriverCatalogPackageService
             errors.Add("Il pacchetto rimuove driver installati: " + string.Join(", ", missingInUse) + ".");
         }
 
-        if (removedIds.Length > missingInUse.Length)
+        var removedUnused = removedIds.Count(id => !usedDriverIds.Contains(id));
+        if (removedUnused > 0)
         {
-            warnings.Add($"Il pacchetto rimuove {removedIds.Length} definizioni non installate.");
+            warnings.Add($"Il pacchetto rimuove {removedUnused} definizioni non installate.");
         }
 
         var downgrade = manifest is not null && DriverCatalogVersionComparer.IsOlder(manifest.CatalogVersion, _catalog.CatalogVersion);

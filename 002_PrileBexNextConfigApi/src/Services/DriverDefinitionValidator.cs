@@ -105,9 +105,9 @@ public static partial class DriverDefinitionValidator
             Error(issues, "transport_unsupported", $"Trasporto non supportato: '{driver.Transport}'.");
         }
 
-        // The same field holds a TCP port or a serial baud rate, so only the 0–65535 range is
-        // enforced.
-        if (driver.DefaultPort is < 0 or > 65535)
+        // The same field holds a TCP port (0–65535) or, for rs485, a serial baud rate up to 115200.
+        if (driver.DefaultPort < 0
+            || driver.DefaultPort > (string.Equals(driver.Transport, "rs485", StringComparison.OrdinalIgnoreCase) ? 115200 : 65535))
         {
             Error(issues, "default_port_invalid", $"Porta o baud predefinito fuori intervallo: {driver.DefaultPort}.");
         }
@@ -308,14 +308,14 @@ public static partial class DriverDefinitionValidator
         var declaredCategories = driver.Capabilities.MeasurementCategories
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var actualStringCurrentCount = driver.Registers.Count(register =>
-            register.Code.StartsWith("string_", StringComparison.OrdinalIgnoreCase)
+            register.Code?.StartsWith("string_", StringComparison.OrdinalIgnoreCase) == true
             && register.Code.EndsWith("_current", StringComparison.OrdinalIgnoreCase));
         // MPPT inputs are counted by distinct prefix, so "mppt_1_current" and "MPPT_1_current"
         // count as one input (1). String currents are counted per register, without
         // de-duplication.
         var actualMpptInputCount = driver.Registers
             .Where(register =>
-                register.Code.StartsWith("mppt_", StringComparison.OrdinalIgnoreCase)
+                register.Code?.StartsWith("mppt_", StringComparison.OrdinalIgnoreCase) == true
                 && register.Code.EndsWith("_current", StringComparison.OrdinalIgnoreCase))
             .Select(register => register.Code[..^"_current".Length])
             .Distinct(StringComparer.OrdinalIgnoreCase)

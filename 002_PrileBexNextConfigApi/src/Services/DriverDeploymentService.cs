@@ -46,9 +46,10 @@ public sealed class DriverDeploymentService
             ?? throw new KeyNotFoundException($"Dispositivo '{deviceId}' non trovato.");
         var driver = FindDriver(device) ?? throw new KeyNotFoundException("Il driver associato non e piu presente nel catalogo.");
         var compatibility = DriverCompatibilityEvaluator.Evaluate(driver, device.DeviceModel, device.FirmwareVersion, device.Connection.Transport);
-        // Only "incompatible" blocks the refresh; a "warning" result still lets the update go
-        // ahead.
+        // "incompatible" and a "blocked" driver validation stop the refresh, as in the summary; a
+        // "warning" result still lets the update go ahead.
         if (compatibility.Status == "incompatible") throw new InvalidOperationException("Aggiornamento bloccato: " + string.Join(" ", compatibility.Messages));
+        if (string.Equals(driver.Validation?.Status, "blocked", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Aggiornamento bloccato: la definizione del driver non ha superato la validazione.");
         var catalogVersion = driver.Catalog?.CatalogVersion ?? "legacy";
         var definitionVersion = driver.Catalog?.DefinitionVersion ?? "legacy";
         var refreshed = RefreshDevice(device, driver, catalogVersion, definitionVersion);
@@ -112,12 +113,12 @@ public sealed class DriverDeploymentService
 
     /// <summary>
     /// Match on the explicit DriverId first, then fall back to the protocol profile code, which may
-    /// equal either the driver's profile code or its id. The first catalog entry that satisfies any
-    /// condition wins, so a profile-code match earlier in the list beats an exact DriverId match
-    /// later on.
+    /// equal either the driver's profile code or its id. An exact DriverId match wins wherever it
+    /// stands in the catalog; among profile-code matches the first catalog entry wins.
     /// </summary>
     private DeviceDriverDefinition? FindDriver(DeviceConfiguration device)
-        => driverCatalog.GetDrivers().FirstOrDefault(driver => (!string.IsNullOrWhiteSpace(device.DriverId) && string.Equals(driver.DriverId, device.DriverId, StringComparison.OrdinalIgnoreCase)) || string.Equals(driver.ProtocolProfileCode, device.ProtocolProfileCode, StringComparison.OrdinalIgnoreCase) || string.Equals(driver.DriverId, device.ProtocolProfileCode, StringComparison.OrdinalIgnoreCase));
+        => driverCatalog.GetDrivers().FirstOrDefault(driver => !string.IsNullOrWhiteSpace(device.DriverId) && string.Equals(driver.DriverId, device.DriverId, StringComparison.OrdinalIgnoreCase))
+            ?? driverCatalog.GetDrivers().FirstOrDefault(driver => string.Equals(driver.ProtocolProfileCode, device.ProtocolProfileCode, StringComparison.OrdinalIgnoreCase) || string.Equals(driver.DriverId, device.ProtocolProfileCode, StringComparison.OrdinalIgnoreCase));
 
     private static DeviceConfiguration RefreshDevice(DeviceConfiguration device, DeviceDriverDefinition driver, string catalogVersion, string definitionVersion)
     {
