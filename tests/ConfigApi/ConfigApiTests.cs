@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using PrileBex.Next.ConfigApi.Repositories;
 using PrileBex.Next.ConfigApi.Services;
 using PrileBex.Next.Shared.Models;
 using PrileBex.Next.Shared.Security;
@@ -44,6 +45,15 @@ public sealed class ConfigApiTests
         var restored = await Read<AgentConfigurationResponse>(await client.PostAsJsonAsync($"{Agent}/revisions/1/restore", new ConfigurationRestoreRequest("Ritorno all'origine")));
         Assert.Equal((4, 0), (restored.Version, restored.Devices.Count));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"{Agent}/revisions/9")).StatusCode);
+
+        // A new agent's save, even of a body naming another agent, is kept with its history under the
+        // agent it is saved for and is active; its next save is only a draft.
+        foreach (var repository in new IConfigurationRepository[] { app.Services.GetRequiredService<IConfigurationRepository>(), new InMemoryConfigurationRepository() })
+        {
+            repository.SaveConfiguration("agent-nuovo", repository.SaveConfiguration("agent-nuovo", draft with { AgentId = "agent-altro" }));
+            var status = repository.GetActivationStatus("agent-nuovo");
+            Assert.Equal(("agent-nuovo", 2, 1, 2), (repository.GetConfiguration("agent-nuovo").AgentId, repository.GetRevisions("agent-nuovo", 20).Count, status.ActiveVersion, status.DraftVersion));
+        }
     }
 
     [Fact]
@@ -56,6 +66,22 @@ public sealed class ConfigApiTests
         var invalid = await client.PutAsJsonAsync(Agent, draft with { Devices = [Inverter("inv-01"), Inverter("INV-01", 2)] });
         Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
         Assert.Contains("Device ID duplicato", await invalid.Content.ReadAsStringAsync());
+        var nullRegister = await client.PutAsJsonAsync(Agent, draft with { Devices = [Inverter() with { Registers = [.. Inverter().Registers, null!] }] });
+        Assert.Equal(HttpStatusCode.BadRequest, nullRegister.StatusCode);
+        Assert.Contains("elementi di configurazione non validi", await nullRegister.Content.ReadAsStringAsync());
+        // A device without ID, a register without code and a mapping without measurement are reported, not thrown on.
+        var inverter = Inverter();
+        var errors = ConfigurationValidator.Validate(draft with
+        {
+            Devices = [inverter with { DeviceId = null! }, inverter with
+            {
+                Registers = [.. inverter.Registers, inverter.Registers[0] with { Code = null! }],
+                StandardMeasurements = [new("pv_ac_power", null!)]
+            }]
+        });
+        Assert.Contains("La configurazione contiene uno o piu dispositivi non validi.", errors);
+        Assert.Contains("Il dispositivo 'inv-01' contiene elementi di configurazione non validi.", errors);
+        Assert.Contains("Ogni valore standard attivo del dispositivo 'inv-01' deve indicare codice e misura.", errors);
 
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync(Agent, draft)).StatusCode);
         var stale = await client.PutAsJsonAsync(Agent, draft);
@@ -153,6 +179,13 @@ public sealed class ConfigApiTests
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PutAsJsonAsync(Agent, draft with { PlantId = "plant-altro" })).StatusCode);
         await Read<AgentConfigurationResponse>(await client.PutAsJsonAsync(Agent, draft));
         Assert.Equal("lucia", (await client.GetFromJsonAsync<ConfigurationRevisionSummary[]>($"{Agent}/revisions"))![0].Actor);
+
+        // A revision of a plant outside her scope is not restored by her.
+        var repository = member.Services.GetRequiredService<IConfigurationRepository>();
+        var moved = repository.SaveConfiguration(AgentId, repository.GetConfiguration(AgentId) with { PlantId = "plant-altro" });
+        repository.SaveConfiguration(AgentId, moved with { PlantId = PlantId });
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync($"{Agent}/revisions/{moved.Version}/restore", new ConfigurationRestoreRequest("Ripristino"))).StatusCode);
+        Assert.Equal(PlantId, repository.GetConfiguration(AgentId).PlantId);
     }
 
     [Fact]

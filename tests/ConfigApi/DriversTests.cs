@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
 using PrileBex.Next.ConfigApi.Repositories;
+using PrileBex.Next.ConfigApi.Services;
 using PrileBex.Next.Shared.Models;
 using static PrileBex.Next.Tests.ConfigApi.ConfigApiFactory;
 
@@ -26,6 +27,13 @@ public sealed class DriversTests
         var summary = (await client.GetFromJsonAsync<DriverCatalogValidationSummary>("/api/drivers/validation"))!;
         Assert.Equal((drivers.Length, drivers.Length), (summary.DriverCount, summary.Passed + summary.Warning + summary.Blocked));
         Assert.Equal("passed", (await client.GetFromJsonAsync<DriverValidationReport>("/api/drivers/fronius-symo-v1/validation"))!.Status);
+
+        // An rs485 baud rate above the TCP port range is valid; a register without code is reported.
+        var aurora = drivers.Single(item => item.DriverId == "aurora-string-legacy-v1");
+        Assert.DoesNotContain(DriverDefinitionValidator.Validate(aurora with { DefaultPort = 115200 }).Issues, issue => issue.Code == "default_port_invalid");
+        var fronius = drivers.Single(item => item.DriverId == "fronius-symo-v1");
+        var uncoded = DriverDefinitionValidator.Validate(fronius with { Registers = [.. fronius.Registers, fronius.Registers[0] with { Code = null! }] });
+        Assert.Contains(uncoded.Issues, issue => issue.Code == "measurement_code_missing");
     }
 
     [Fact]
@@ -84,6 +92,9 @@ public sealed class DriversTests
         await using var app = new ConfigApiFactory();
         var client = app.CreateClient();
         var version = await SaveDeviceFromDriver(client);
+        // An earlier catalog entry with the same protocol profile does not replace the device's own driver.
+        var catalog = app.Services.GetRequiredService<IMutableDriverCatalogRepository>();
+        catalog.Install([catalog.GetDriver("fronius-symo-v1") with { DriverId = "fronius-copia-v1" }, .. catalog.GetDrivers()]);
 
         var deployment = Assert.Single((await client.GetFromJsonAsync<DriverDeploymentSummary>("/api/drivers/deployments"))!.Devices);
         Assert.Equal(("inv-fronius", "fronius-symo-v1"), (deployment.DeviceId, deployment.DriverId));
