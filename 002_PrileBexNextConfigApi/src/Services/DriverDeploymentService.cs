@@ -117,8 +117,11 @@ public sealed class DriverDeploymentService
     /// stands in the catalog; among profile-code matches the first catalog entry wins.
     /// </summary>
     private DeviceDriverDefinition? FindDriver(DeviceConfiguration device)
-        => driverCatalog.GetDrivers().FirstOrDefault(driver => !string.IsNullOrWhiteSpace(device.DriverId) && string.Equals(driver.DriverId, device.DriverId, StringComparison.OrdinalIgnoreCase))
-            ?? driverCatalog.GetDrivers().FirstOrDefault(driver => string.Equals(driver.ProtocolProfileCode, device.ProtocolProfileCode, StringComparison.OrdinalIgnoreCase) || string.Equals(driver.DriverId, device.ProtocolProfileCode, StringComparison.OrdinalIgnoreCase));
+    {
+        var drivers = driverCatalog.GetDrivers();
+        return drivers.FirstOrDefault(driver => !string.IsNullOrWhiteSpace(device.DriverId) && string.Equals(driver.DriverId, device.DriverId, StringComparison.OrdinalIgnoreCase))
+            ?? drivers.FirstOrDefault(driver => string.Equals(driver.ProtocolProfileCode, device.ProtocolProfileCode, StringComparison.OrdinalIgnoreCase) || string.Equals(driver.DriverId, device.ProtocolProfileCode, StringComparison.OrdinalIgnoreCase));
+    }
 
     private static DeviceConfiguration RefreshDevice(DeviceConfiguration device, DeviceDriverDefinition driver, string catalogVersion, string definitionVersion)
     {
