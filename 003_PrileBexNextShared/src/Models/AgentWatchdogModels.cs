@@ -1,6 +1,6 @@
 namespace PrileBex.Next.Shared.Models;
 
-/// <summary>Lokaler Zertifikats-/Credential-Status des Agenten.</summary>
+/// <summary>Local certificate/credential status of the agent.</summary>
 public sealed record AgentCredentialStatus(
     string AgentId,
     string Source,
@@ -10,7 +10,7 @@ public sealed record AgentCredentialStatus(
     DateTimeOffset? PreviousValidUntilUtc,
     bool RotationManagedLocally);
 
-/// <summary>Ergebnis eines Rotationsversuchs des lokalen Agenten-Credentials.</summary>
+/// <summary>Outcome of an attempt to rotate the agent's local credential.</summary>
 public sealed record AgentCredentialRotationResult(
     bool Rotated,
     AgentCredentialStatus Status,

@@ -1,6 +1,4 @@
-
 namespace PrileBex.Next.Shared.Models;
-
 
 public sealed record SoftwareUpdateActivationResult(SoftwareUpdateActivationStatus Activation, SoftwareUpdatePackagePreview Preflight);
 

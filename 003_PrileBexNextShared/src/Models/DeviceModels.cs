@@ -1,8 +1,4 @@
-using PrileBex.Next.Shared.Models;
-
 namespace PrileBex.Next.Shared.Models;
-
-// ── Shared / driver ─────────────────────────────────────────────────────────
 
 public sealed record DeviceCommandDefinition(
     string Code,

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace PrileBex.Next.Shared.Models;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace PrileBex.Next.Shared.Models;
 
 /// <summary>

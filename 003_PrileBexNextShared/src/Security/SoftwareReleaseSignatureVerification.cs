@@ -1,6 +1,6 @@
 namespace PrileBex.Next.Shared.Security;
 
-/// <summary>Ergebnis der Signaturprüfung eines heruntergeladenen Release-Artefakts.</summary>
+/// <summary>Outcome of the signature check of a downloaded release artifact.</summary>
 public sealed record SoftwareReleaseSignatureVerification(
     string Status,
     bool Valid,

@@ -28,11 +28,11 @@ public sealed class AutomaticBackupCoordinator
     {
         _backupService = backupService ?? throw new ArgumentNullException(nameof(backupService));
         _options = options ?? throw new ArgumentNullException(nameof(options));
-        string? configuredRoot = System.Environment.ExpandEnvironmentVariables(
+        string? configuredRoot = Environment.ExpandEnvironmentVariables(
             options.RootPath?.Trim() ?? "");
         string defaultRoot = Path.Combine(
-            System.Environment.GetFolderPath(
-                System.Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(
+                Environment.SpecialFolder.LocalApplicationData),
             "PrileBex.Next",
             "automatic-backups");
         // A relative RootPath is resolved against the application base directory, not the current

@@ -87,7 +87,7 @@ public sealed class PersistentStorageHealthInspector
         var freeSpace = ReadFreeSpace();
         var corruptCount = 0;
         var rejectedCount = 0;
-        var pendingBackupCount = 0;
+        var staleTemporaryFileCount = 0;
         var scannedFileCount = 0;
         var scanTruncated = false;
         if (Directory.Exists(_dataDirectory))
@@ -115,7 +115,7 @@ public sealed class PersistentStorageHealthInspector
                     if (name.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)
                         && File.GetLastWriteTimeUtc(file) < now.UtcDateTime.AddMinutes(-10))
                     {
-                        pendingBackupCount++;
+                        staleTemporaryFileCount++;
                     }
                 }
             }
@@ -133,7 +133,7 @@ public sealed class PersistentStorageHealthInspector
         var degraded = (freeSpace.HasValue && freeSpace.Value < _warningFreeSpaceBytes)
             || corruptCount > 0
             || rejectedCount > 0
-            || pendingBackupCount > 0
+            || staleTemporaryFileCount > 0
             || scanTruncated
             || error is not null;
         return new PersistentStorageHealthStatus(
@@ -143,7 +143,7 @@ public sealed class PersistentStorageHealthInspector
             freeSpace,
             corruptCount,
             rejectedCount,
-            pendingBackupCount,
+            staleTemporaryFileCount,
             Math.Min(scannedFileCount, _maximumScannedFiles),
             scanTruncated,
             now,

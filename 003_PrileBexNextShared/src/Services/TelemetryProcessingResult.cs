@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using PrileBex.Next.Shared.Models;
 
 namespace PrileBex.Next.Shared.Services;

@@ -19,7 +19,7 @@ public sealed class TelemetryProcessor
         DateTimeOffset processedAtUtc)
     {
         var issues = new List<TelemetryQualityIssue>();
-        var qualityByMeasurement = new HashSet<(string DeviceId, string MeasurementCode)>();
+        var outOfRangeMeasurements = new HashSet<(string DeviceId, string MeasurementCode)>();
         // ToDictionary throws if two raw devices share an id that differs only in case.
         var rawByDevice = rawDevices.ToDictionary(
             device => device.DeviceId,
@@ -31,12 +31,12 @@ public sealed class TelemetryProcessor
             configuration,
             rawByDevice,
             issues,
-            qualityByMeasurement);
+            outOfRangeMeasurements);
 
         var uploadable = FilterMeasurementsForUpload(
             configuration,
             rawByDevice,
-            qualityByMeasurement);
+            outOfRangeMeasurements);
 
         // Standard codes are added before the PV metrics, because PV power is read from the
         // standardized view (pv_ac_power and similar).
@@ -503,7 +503,7 @@ public sealed class TelemetryProcessor
         // With no shading rules, the string's fixed ExpectedShadingLossPercent applies. With
         // rules, the largest loss among the rules that match now applies, and it is 0 when none
         // match. In that case the fixed value is ignored even if it is set.
-        var legacyLoss = rules.Count == 0
+        var shadingLoss = rules.Count == 0
             ? pvString.ExpectedShadingLossPercent
             : rules.Where(rule => RuleMatches(rule, plantLocalTime))
                 .Select(rule => rule.LossPercent)
@@ -511,13 +511,13 @@ public sealed class TelemetryProcessor
                 .Max();
         // The loss is clamped below 100 so that ComparisonPowerKwp stays above zero. At exactly
         // 100% the comparison power would be 0 and the MPPT would be dropped from the comparison.
-        legacyLoss = Math.Clamp(
-            legacyLoss,
+        shadingLoss = Math.Clamp(
+            shadingLoss,
             0m,
             99.999m);
         if (!pvString.HasOptimizers)
         {
-            return legacyLoss;
+            return shadingLoss;
         }
 
         var recovery = Math.Clamp(
@@ -527,7 +527,7 @@ public sealed class TelemetryProcessor
         // Optimizers recover part of the clamped loss: a 40% loss with 75% recovery leaves 40 ×
         // 0.25 = 10% loss. Recovery is clamped to 0–100, so the result never goes negative and
         // never exceeds the clamped loss.
-        return legacyLoss * (1m - recovery / 100m);
+        return shadingLoss * (1m - recovery / 100m);
     }
 
     private static bool RuleMatches(
@@ -848,8 +848,7 @@ public sealed class TelemetryProcessor
                 // unconverted.
                 if (source.Value is { } numericValue && standard is not null)
                 {
-                    var target = standard.PreferredUnit;
-                    if (!string.IsNullOrEmpty(target))
+                    if (!string.IsNullOrEmpty(standard.PreferredUnit))
                     {
                         if (!MeasurementUnitConverter.TryConvert(
                                 numericValue,
@@ -926,7 +925,7 @@ public sealed class TelemetryProcessor
         AgentConfigurationResponse configuration,
         IReadOnlyDictionary<string, DeviceTelemetry> rawByDevice,
         ICollection<TelemetryQualityIssue> issues,
-        ISet<(string DeviceId, string MeasurementCode)> qualityByMeasurement)
+        ISet<(string DeviceId, string MeasurementCode)> outOfRangeMeasurements)
     {
         foreach (var device in configuration.Devices)
         {
@@ -961,7 +960,7 @@ public sealed class TelemetryProcessor
                 {
                     // The key is uppercased on both sides. This matches the lookup in
                     // FilterMeasurementsForUpload without needing a set comparer.
-                    qualityByMeasurement.Add((device.DeviceId.ToUpperInvariant(), register.Code.ToUpperInvariant()));
+                    outOfRangeMeasurements.Add((device.DeviceId.ToUpperInvariant(), register.Code.ToUpperInvariant()));
                     issues.Add(new TelemetryQualityIssue(
                         "warning",
                         "measurement_out_of_range",
@@ -976,7 +975,7 @@ public sealed class TelemetryProcessor
     private static Dictionary<string, List<MeasurementValue>> FilterMeasurementsForUpload(
         AgentConfigurationResponse configuration,
         IReadOnlyDictionary<string, DeviceTelemetry> rawByDevice,
-        ISet<(string DeviceId, string MeasurementCode)> qualityByMeasurement)
+        ISet<(string DeviceId, string MeasurementCode)> outOfRangeMeasurements)
     {
         var output = new Dictionary<string, List<MeasurementValue>>(
             StringComparer.OrdinalIgnoreCase);
@@ -1005,7 +1004,7 @@ public sealed class TelemetryProcessor
                         ? register.Enabled && register.SendToServer
                         : enabledCommandCodes.Contains(measurement.Code))
                 .Select(measurement =>
-                    qualityByMeasurement.Contains(
+                    outOfRangeMeasurements.Contains(
                         (device.DeviceId.ToUpperInvariant(), measurement.Code.ToUpperInvariant()))
                             ? measurement with { Quality = "warning" }
                             : measurement)
@@ -1023,7 +1022,7 @@ public sealed class TelemetryProcessor
     private static MeasurementValue? CalculateFormula(
         CalculatedMeasurementDefinition formula,
         AgentConfigurationResponse configuration,
-        IReadOnlyDictionary<string, DeviceTelemetry> rawByDevice,
+        IReadOnlyDictionary<string, DeviceTelemetry> standardizedByDevice,
         DateTimeOffset processedAtUtc,
         ICollection<TelemetryQualityIssue> issues)
     {
@@ -1032,7 +1031,7 @@ public sealed class TelemetryProcessor
 
         foreach (var term in formula.Terms)
         {
-            var selected = SelectMeasurements(term, configuration, rawByDevice).ToArray();
+            var selected = SelectMeasurements(term, configuration, standardizedByDevice).ToArray();
             // An optional term with no matches is kept with an empty list, so the operation can
             // still run on the remaining terms.
             if (selected.Length == 0 && term.Required)
@@ -1227,7 +1226,7 @@ public sealed class TelemetryProcessor
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Count();
 
-        return Math.Min(100m, (decimal)distinctSources * 100m / formula.ExpectedSourceCount.Value);
+        return Math.Min(100m, distinctSources * 100m / formula.ExpectedSourceCount.Value);
     }
 
     private static IReadOnlyList<decimal> ConvertValues(
@@ -1269,7 +1268,7 @@ public sealed class TelemetryProcessor
     private static IEnumerable<SelectedMeasurement> SelectMeasurements(
         MeasurementFormulaTerm term,
         AgentConfigurationResponse configuration,
-        IReadOnlyDictionary<string, DeviceTelemetry> rawByDevice)
+        IReadOnlyDictionary<string, DeviceTelemetry> standardizedByDevice)
     {
         foreach (var device in configuration.Devices)
         {
@@ -1292,12 +1291,12 @@ public sealed class TelemetryProcessor
                 continue;
             }
 
-            if (!rawByDevice.TryGetValue(device.DeviceId, out var rawDevice))
+            if (!standardizedByDevice.TryGetValue(device.DeviceId, out var standardizedDevice))
             {
                 continue;
             }
 
-            foreach (var measurement in rawDevice.Measurements)
+            foreach (var measurement in standardizedDevice.Measurements)
             {
                 // Measurements without a numeric value are never selected. Required terms whose
                 // sources are all empty therefore count as missing.

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace PrileBex.Next.Shared.Security;
 
 public sealed record OperatorMfaEnrollment(
