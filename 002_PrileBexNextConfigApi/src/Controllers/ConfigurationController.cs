@@ -85,7 +85,7 @@ public sealed class ConfigurationController : ControllerBase
 
         Response.Headers["x-config-version"] = configuration.Version.ToString();
         // Clients send the version they already hold; on a match the body is left out and only the
-        // version header is set, so header line 83 has to stay ahead of this return.
+        // version header is set, so the header set above has to stay ahead of this return.
         return currentVersion == configuration.Version ? StatusCode(StatusCodes.Status304NotModified) : Ok(configuration);
     }
 

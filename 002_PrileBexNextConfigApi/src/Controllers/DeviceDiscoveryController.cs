@@ -105,8 +105,7 @@ public sealed class DeviceDiscoveryController : ControllerBase
                 HttpContext.GetOperatorUsername("Operatore locale"),
                 parameters,
                 15,
-                2,
-                null));
+                2));
             // The scan runs later on the agent, so the reply is 202 with the queued command rather
             // than scan results.
             return Accepted(command);

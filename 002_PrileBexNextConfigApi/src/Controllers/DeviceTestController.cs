@@ -42,8 +42,8 @@ public sealed class DeviceTestController : ControllerBase
 
     [HttpPost("read-configured/{agentId}/{deviceId}")]
     public async Task<ActionResult<DeviceTestResponse>> ReadConfigured(string agentId, string deviceId,
-    [FromQuery] int timeoutMs = 3000,
-    CancellationToken cancellationToken = default)
+        [FromQuery] int timeoutMs = 3000,
+        CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(agentId) || string.IsNullOrWhiteSpace(deviceId))
         {
@@ -62,7 +62,7 @@ public sealed class DeviceTestController : ControllerBase
         }
 
         var configuration = _configurationRepository.GetConfiguration(agentId);
-        var device = configuration.Devices.FirstOrDefault(item => 
+        var device = configuration.Devices.FirstOrDefault(item =>
             string.Equals(item.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase));
 
         if (device is null)
@@ -146,8 +146,8 @@ public sealed class DeviceTestController : ControllerBase
             // diagnostic-unavailable, and optional readings that succeed are not counted
             // separately.
             var classified = DeviceVerificationService.ClassifyResults(device, results);
-            var obligatoryPresent = classified.Count(item => item.RequiredForCommissioning && item.Success);
-            var obligatoryMissing = classified.Count(item => item.RequiredForCommissioning && !item.Success);
+            var requiredPresent = classified.Count(item => item.RequiredForCommissioning && item.Success);
+            var requiredMissing = classified.Count(item => item.RequiredForCommissioning && !item.Success);
             var diagnosticUnavailable = classified.Count(item => !item.RequiredForCommissioning && !item.Success);
             stopwatch.Stop();
 
@@ -163,8 +163,8 @@ public sealed class DeviceTestController : ControllerBase
                 classified.Count(result => result.Success),
                 classified.Count(result => !result.Success),
                 classified,
-                obligatoryPresent,
-                obligatoryMissing,
+                requiredPresent,
+                requiredMissing,
                 diagnosticUnavailable);
             // Tests run without an agent are answered but never enter the verification history.
             if (!string.IsNullOrWhiteSpace(agentId))

@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using PrileBex.Next.ConfigApi.Security;
 using PrileBex.Next.ConfigApi.Services;

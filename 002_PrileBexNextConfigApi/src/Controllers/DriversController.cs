@@ -3,9 +3,7 @@ using PrileBex.Next.ConfigApi.Security;
 using PrileBex.Next.ConfigApi.Services;
 using PrileBex.Next.Shared.Models;
 using PrileBex.Next.Shared.Services;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using System.Linq;
 
 namespace PrileBex.Next.ConfigApi.Controllers;
 
@@ -36,7 +34,7 @@ public sealed class DriversController(
         // always covers every driver.
         var reports = repository.GetDrivers()
             .Select(driver => driver.Validation
-                               ?? DriverDefinitionValidator.Validate(driver, null))
+                               ?? DriverDefinitionValidator.Validate(driver))
             .OrderBy(report => report.Status == "blocked" ? 0 :
                                report.Status == "warning" ? 1 : 2)
             .ThenBy(report => report.DriverId, StringComparer.OrdinalIgnoreCase)
@@ -123,7 +121,7 @@ public sealed class DriversController(
         // from a 404 whether the device exists.
         if (!plantAccess.CanAccessAgent(HttpContext, agentId))
         {
-            return PrileBex.Next.ConfigApi.Security.OperatorScopeResults.PlantScopeForbidden(this);
+            return OperatorScopeResults.PlantScopeForbidden(this);
         }
 
         try
@@ -191,9 +189,7 @@ public sealed class DriversController(
         try
         {
             var driver = repository.GetDriver(driverId);
-            return Ok(driver.Validation ?? DriverDefinitionValidator.Validate(
-                driver,
-                null));
+            return Ok(driver.Validation ?? DriverDefinitionValidator.Validate(driver));
         }
         catch (KeyNotFoundException)
         {
@@ -213,7 +209,7 @@ public sealed class DriversController(
         {
             var driver = repository.GetDriver(driverId);
             var validation = driver.Validation
-                             ?? DriverDefinitionValidator.Validate(driver, null);
+                             ?? DriverDefinitionValidator.Validate(driver);
             // A blocked driver cannot be used to create a device; warnings are allowed through.
             if (string.Equals(validation.Status, "blocked",
                     StringComparison.OrdinalIgnoreCase))

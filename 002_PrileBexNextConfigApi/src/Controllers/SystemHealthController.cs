@@ -3,7 +3,6 @@ using PrileBex.Next.ConfigApi.Security;
 using PrileBex.Next.ConfigApi.Services;
 using PrileBex.Next.Shared.Models;
 using PrileBex.Next.Shared.Services;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
 namespace PrileBex.Next.ConfigApi.Controllers;
@@ -105,7 +104,7 @@ public sealed class SystemHealthController : ControllerBase
             Ready: storage.Ready,
             ServiceVersion: typeof(SystemHealthController).Assembly.GetName().Version?.ToString() ?? "unknown",
             CheckedAtUtc: now,
-            DriverCatalogVersion: string.IsNullOrWhiteSpace(catalogVersion) ? "non disponibile" : catalogVersion!,
+            DriverCatalogVersion: string.IsNullOrWhiteSpace(catalogVersion) ? "non disponibile" : catalogVersion,
             DriverDefinitionCount: drivers.Length,
             PassedDriverCount: driverReports.Count(report => report.Status == "passed"),
             WarningDriverCount: driverReports.Count(report => report.Status == "warning"),
@@ -135,11 +134,11 @@ public sealed class SystemHealthController : ControllerBase
         var authorizedAgents = _plantAccess.FilterAgents(
             operatorIdentity,
             _configurationRepository.GetKnownAgents());
-        var drivers = _driverCatalogRepository.GetDrivers()
+        var driverReports = _driverCatalogRepository.GetDrivers()
             .Select(driver => driver.Validation ?? DriverDefinitionValidator.Validate(driver))
             .ToArray();
-        var blockedDriverCount = drivers.Count(report => report.Status == "blocked");
-        var driverWarningCount = drivers.Count(report => report.Status == "warning");
+        var blockedDriverCount = driverReports.Count(report => report.Status == "blocked");
+        var driverWarningCount = driverReports.Count(report => report.Status == "warning");
         var driverDeployments = _driverDeploymentService.GetSummary();
         // Deployment counts are rebuilt from the filtered device list, because the service summary
         // covers all plants.
