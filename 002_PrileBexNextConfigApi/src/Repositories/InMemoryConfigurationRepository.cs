@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
 using PrileBex.Next.Shared.Models;
@@ -48,21 +47,22 @@ public sealed class InMemoryConfigurationRepository : IConfigurationRepository
             ActivatedAtUtc: defaultDraft.UpdatedAtUtc,
             ActivatedBy: "system");
     }
-/// <summary>
-/// Returns the latest draft/effective configuration for an Agent.
-/// </summary>
-public AgentConfigurationResponse GetConfiguration(string agentId)
-{
-    if (_configurations.TryGetValue(agentId, out var configuration))
+
+    /// <summary>
+    /// Returns the latest draft/effective configuration for an Agent.
+    /// </summary>
+    public AgentConfigurationResponse GetConfiguration(string agentId)
     {
-        return configuration;
+        if (_configurations.TryGetValue(agentId, out var configuration))
+        {
+            return configuration;
+        }
+
+        throw new KeyNotFoundException($"Configurazione Agent '{agentId}' non trovata.");
     }
 
-    throw new KeyNotFoundException($"Configurazione Agent '{agentId}' non trovata.");
-}
-
-public IReadOnlyCollection<string> GetKnownAgents()
-    => _configurations.Keys.ToArray();
+    public IReadOnlyCollection<string> GetKnownAgents()
+        => _configurations.Keys.ToArray();
 
     public AgentConfigurationResponse GetActiveConfiguration(string agentId)
     {
@@ -101,33 +101,33 @@ public IReadOnlyCollection<string> GetKnownAgents()
         return status;
     }
 
-/// <summary>
-/// Stores a full configuration version. The version provided by the caller must match the
-/// stored one (optimistic concurrency); the saved configuration receives the next version.
-/// </summary>
-public AgentConfigurationResponse SaveConfiguration(string agentId, AgentConfigurationResponse configuration, string actor = "local-console", string reason = "Aggiornamento configurazione")
-{
-    // An agent with no stored configuration skips the version check, so the first save accepts any
-    // incoming version.
-    if (_configurations.TryGetValue(agentId, out var existing) && existing.Version != configuration.Version)
+    /// <summary>
+    /// Stores a full configuration version. The version provided by the caller must match the
+    /// stored one (optimistic concurrency); the saved configuration receives the next version.
+    /// </summary>
+    public AgentConfigurationResponse SaveConfiguration(string agentId, AgentConfigurationResponse configuration, string actor = "local-console", string reason = "Aggiornamento configurazione")
     {
-        throw new ConfigurationVersionConflictException(agentId, existing.Version, configuration.Version);
-    }
+        // An agent with no stored configuration skips the version check, so the first save accepts any
+        // incoming version.
+        if (_configurations.TryGetValue(agentId, out var existing) && existing.Version != configuration.Version)
+        {
+            throw new ConfigurationVersionConflictException(agentId, existing.Version, configuration.Version);
+        }
 
-    // Example: stored version 4 and incoming version 4 produce version 5; with nothing stored the
-    // result is 1.
-    var versioned = configuration with
-    {
-        AgentId = existing?.AgentId ?? agentId,
-        Version = Math.Max((existing?.Version ?? 0) + 1, 1),
-        UpdatedAtUtc = DateTimeOffset.UtcNow
-    };
-    _configurations[agentId] = versioned;
-    AddRevision(versioned, "save", actor, reason);
-    // A new agent starts active on its first version; later saves stay drafts until activated.
-    if (existing is null) _activations[agentId] = GetActivationStatus(agentId);
-    return versioned;
-}
+        // Example: stored version 4 and incoming version 4 produce version 5; with nothing stored the
+        // result is 1.
+        var versioned = configuration with
+        {
+            AgentId = existing?.AgentId ?? agentId,
+            Version = Math.Max((existing?.Version ?? 0) + 1, 1),
+            UpdatedAtUtc = DateTimeOffset.UtcNow
+        };
+        _configurations[agentId] = versioned;
+        AddRevision(versioned, "save", actor, reason);
+        // A new agent starts active on its first version; later saves stay drafts until activated.
+        if (existing is null) _activations[agentId] = GetActivationStatus(agentId);
+        return versioned;
+    }
 
     public IReadOnlyCollection<ConfigurationRevisionSummary> GetRevisions(string agentId, int take)
         => _revisions.GetValueOrDefault(agentId, [])

@@ -791,7 +791,7 @@ public sealed class JsonConfigurationRepository : IConfigurationRepository
 
     private AgentConfigurationResponse CreateDefaultConfiguration()
     {
-        var config = new AgentConfigurationResponse(
+        return new AgentConfigurationResponse(
             AgentId: _initialAgentId,
             PlantId: _initialPlantId,
             Version: 1,
@@ -800,8 +800,6 @@ public sealed class JsonConfigurationRepository : IConfigurationRepository
             Devices: [],
             Metadata: new Dictionary<string, string> { ["configurationMode"] = "guided-setup", ["commissioningState"] = "not-configured", ["displayName"] = "Nuovo impianto", ["timezone"] = "Europe/Rome" },
             CalculatedMeasurements: []);
-
-        return config;
     }
 
     private static IReadOnlyList<CalculatedMeasurementDefinition> CreateDefaultCalculations() =>

@@ -1,7 +1,6 @@
 using PrileBex.Next.ConfigApi.Services;
 using PrileBex.Next.Shared.Models;
 using PrileBex.Next.Shared.Services;
-using System.Linq;
 using System.Text.Json;
 
 namespace PrileBex.Next.ConfigApi.Repositories;

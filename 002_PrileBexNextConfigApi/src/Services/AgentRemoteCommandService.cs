@@ -1,6 +1,7 @@
 using System.Text.Json;
 using PrileBex.Next.ConfigApi.Repositories;
 using PrileBex.Next.Shared.Models;
+using PrileBex.Next.Shared.Services;
 
 namespace PrileBex.Next.ConfigApi.Services;
 
@@ -448,7 +449,7 @@ public sealed class AgentRemoteCommandService
 
         var start = ReadInteger(parameters, "startAddress", 1);
         var end = ReadInteger(parameters, "endAddress", 63);
-        var baudRate = ReadInteger(parameters, "baudRate", 19200);
+        var baudRate = ReadInteger(parameters, "baudRate", AuroraProtocol.DefaultBaudRate);
         var timeout = ReadInteger(parameters, "responseTimeoutMs", 350);
         // Addresses default to 1..63, baud to 19200 and timeout to 350 ms when missing or blank.
         // Values that are present but non-numeric are rejected in ReadInteger.

@@ -1,5 +1,3 @@
-using System;
-
 namespace PrileBex.Next.ConfigApi.Services;
 
 /// <summary>

@@ -116,7 +116,7 @@ public static class DriverCompatibilityEvaluator
     }
 
     /// <summary>
-    /// The ‚xx‘ placeholder stands for a single firmware-version component, whereas "*" and "?"
+    /// The "xx" placeholder stands for a single firmware-version component, whereas "*" and "?"
     /// remain general wildcards for any amount or any character. Keeping these rules distinct
     /// prevents a firmware family from accepting an unrelated version number.
     /// </summary>

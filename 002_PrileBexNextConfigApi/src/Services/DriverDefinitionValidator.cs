@@ -94,7 +94,7 @@ public static partial class DriverDefinitionValidator
         // The format is checked only when the ID is present, so an empty ID gives just
         // driver_id_missing. The pattern allows a leading digit but not a leading dash or
         // underscore.
-        if (!string.IsNullOrWhiteSpace(driver.DriverId) && !CodePattern().IsMatch(driver.DriverId))
+        if (!string.IsNullOrWhiteSpace(driver.DriverId) && !DriverIdPattern().IsMatch(driver.DriverId))
         {
             Error(issues, "driver_id_invalid", "Il Driver ID può contenere solo lettere minuscole, numeri, trattini e underscore.");
         }
@@ -420,7 +420,7 @@ public static partial class DriverDefinitionValidator
         => issues.Add(new DriverValidationIssue("info", code, message, null));
 
     [GeneratedRegex("^[a-z0-9][a-z0-9_-]*$", RegexOptions.CultureInvariant)]
-    private static partial Regex CodePattern();
+    private static partial Regex DriverIdPattern();
 
     [GeneratedRegex("^[a-z][a-z0-9_]*$", RegexOptions.CultureInvariant)]
     private static partial Regex MeasurementCodePattern();

@@ -72,11 +72,11 @@ public sealed class DriverDeploymentService
         {
             return new DriverDeploymentStatus(configuration.AgentId, configuration.PlantId, device.DeviceId, device.DisplayName, device.DriverId, device.ProtocolProfileCode,
                 "driver-missing", device.DriverCatalogVersion, null, device.DriverDefinitionVersion, null, "unknown", "unknown", false,
-                ["Driver non presente nel catalogo corrente: mantenere la configurazione esistente e verificare la migrazione."], 0, 0, 0, null);
+                ["Driver non presente nel catalogo corrente: mantenere la configurazione esistente e verificare la migrazione."]);
         }
         // A driver without catalog metadata is treated as legacy alpha needing field validation;
         // its empty definition version makes every tracked device look outdated.
-        var catalog = driver.Catalog ?? new DriverCatalogMetadata("legacy", "alpha", "field-validation-required", "unknown", "", "", null, "");
+        var catalog = driver.Catalog ?? new DriverCatalogMetadata("legacy", "alpha", "field-validation-required", "unknown");
         var compatibility = DriverCompatibilityEvaluator.Evaluate(driver, device.DeviceModel, device.FirmwareVersion, device.Connection.Transport);
         var messages = compatibility.Messages.ToList();
         var impact = CompareDefinitions(device, driver);
