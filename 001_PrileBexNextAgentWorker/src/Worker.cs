@@ -9,7 +9,7 @@ namespace PrileBex.Next.Agent.Worker;
 
 public sealed class Worker : BackgroundService
 {
-    private readonly PrileBex.Next.Agent.Worker.Options.AgentRuntimeOptions _options;
+    private readonly AgentRuntimeOptions _options;
     private readonly ILogger<Worker> _logger;
     private readonly ConfigurationApiClient _configurationApiClient;
     private readonly AgentRemoteCommandClient _remoteCommandClient;
@@ -270,7 +270,7 @@ public sealed class Worker : BackgroundService
             try
             {
                 await _remoteCommandClient.CompleteAsync(command.CommandId, succeeded: false, null, exception.Message,
-                    cancellationToken, null);
+                    cancellationToken);
             }
             catch (Exception reportException) when (reportException is not OperationCanceledException)
             {
@@ -299,7 +299,7 @@ public sealed class Worker : BackgroundService
         var request = new SerialDiscoveryRequest(
             AgentId: _options.AgentId,
             PortNames: requestedPorts.Length > 0 ? requestedPorts : null,
-            BaudRate: ReadCommandInteger(command, "baudRate", 19200),
+            BaudRate: ReadCommandInteger(command, "baudRate", AuroraProtocol.DefaultBaudRate),
             StartAddress: ReadCommandInteger(command, "startAddress", 1),
             EndAddress: ReadCommandInteger(command, "endAddress", 63),
             ResponseTimeoutMs: ReadCommandInteger(command, "responseTimeoutMs", 350));
@@ -358,10 +358,7 @@ public sealed class Worker : BackgroundService
             {
                 // A missing drive or an I/O error leaves "non disponibile"; other exception types
                 // are not caught here.
-                var driveInfo = new DriveInfo(dataRoot);
-                var availableBytes = driveInfo.AvailableFreeSpace;
-                var availableMiB = availableBytes / 1024L / 1024L;
-                freeDiskMiB = availableMiB.ToString();
+                freeDiskMiB = (new DriveInfo(dataRoot).AvailableFreeSpace / 1024L / 1024L).ToString();
             }
             catch (IOException) { }
         }

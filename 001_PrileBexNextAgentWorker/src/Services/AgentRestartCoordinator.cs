@@ -1,4 +1,3 @@
-using System.Runtime.Versioning;
 using Microsoft.Extensions.Hosting.WindowsServices;
 
 namespace PrileBex.Next.Agent.Worker.Services;

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
 using PrileBex.Next.Agent.Worker.Options;
 using PrileBex.Next.Shared.Models;
 using PrileBex.Next.Shared.Security;
